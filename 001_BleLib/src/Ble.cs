@@ -387,14 +387,14 @@ namespace BleLib
         /// A null or empty uuid gives Guid.Empty rather than an exception. A malformed value makes
         /// the Guid constructor throw FormatException.
         /// </summary>
-        public static Guid FormatGattUuidToGuid(string uuid, bool isFullUuid = false)
+        public static Guid FormatGattUuidToGuid(string uuid, bool lowercase = false)
         {
             if (string.IsNullOrEmpty(uuid)) return Guid.Empty;
             
-            if (isFullUuid == false)
+            if (lowercase == false)
             {
                 // A short UUID is inserted into the base format string to make a full 128-bit
-                // UUID. Pass isFullUuid when the string is already a complete Guid, so it is not
+                // UUID. Pass lowercase when the string is already a complete Guid, so it is not
                 // wrapped a second time.
                 var full = string.Format(BleConstants.BLUETOOTH_BASE_FORMAT, uuid);
                 return new Guid(full);

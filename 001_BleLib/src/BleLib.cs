@@ -17,9 +17,7 @@ namespace BleLib
     using System.Threading.Tasks;
     using Windows.Devices.Bluetooth;
     using Windows.Devices.Bluetooth.Advertisement;
-    using Windows.Devices.Bluetooth.Background;
     using Windows.Devices.Bluetooth.GenericAttributeProfile;
-    using Windows.Storage;
 
     /// <summary>
     /// Collects tag-length-value items from scanner packets into a dictionary keyed by the tag in
@@ -700,7 +698,7 @@ namespace BleLib
         uint deviceType = 327702;
         int deviceHandle = 22222;
 
-        EchoBleDevice device = new EchoBleDevice() { DeviceName = deviceName, DeviceType = (long)deviceType, CaptureHandle = deviceHandle, UniqueDeviceIdentifier = BleUtil.UiidToString(Guid.NewGuid()) };
+        EchoBleDevice device = new EchoBleDevice() { DeviceName = deviceName, DeviceType = (int)deviceType, CaptureHandle = deviceHandle, UniqueDeviceIdentifier = BleUtil.UiidToString(Guid.NewGuid()) };
         result = await NotifyDeviceArrivalAsync(device);
 
         // The client handle is replaced before closing, so the close request carries this value

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Windows.Devices.Radios;
-using System.Runtime.InteropServices.WindowsRuntime;
 using SocketMobile.Capture;
 using Serilog;
 

@@ -83,7 +83,16 @@ namespace BleLib
             return bleRadio;
         }
 
-       
+        public void DeInit()
+        {
+            Log.Debug("BleRadioMonitor - DeInit");
+            if (radio != null)
+            {
+                radio.StateChanged -= OnRadioStateChanged;
+            }
+            radio = null;
+        }
+
         /// <summary>
         /// Check if the Bluetooth radio is turned on currently
         /// </summary>

@@ -59,6 +59,12 @@ namespace BleLib
         public const Int64 BluetoothDisabledByUser = -626;          // Bluetooth has been disabled by the user.
         public const Int64 BluetoothConsentRequired = -627;         // Application may not perform this action without explicit consent from the user.
         public const Int64 BluetoothTransportNotSupported = -628;   // Bluetooth transport is not supported.
+
+        public const Int64 BLE_RESULT_SUCCESS = 0;
+        public const Int64 BLE_RESULT_NO_SERVICE = Gatt550UuidNotFound;
+        public const Int64 BLE_RESULT_NO_CHARACTERISTIC = GattDirectEventCharacteristicNotFound;
+        public const Int64 BLE_RESULT_WRITE_CHARACTERISTIC_FAILURE = GattWriteError;
+        public const Int64 BLE_RESULT_IMAGE_SLICE = DataParseComplete;
       
         /// <summary>
         /// Maps every code, including codes from other groups, to readable text; an unlisted value

@@ -56,6 +56,28 @@ namespace BleLib
         public int id;
         public int type;
     }
+
+    public enum DordavanEventId
+    {
+        DORDAVAN_EVENT_ID_DEVICE_DISCOVERED = 1,
+        DORDAVAN_EVENT_ID_DEVICE_DISCOVERY_COMPLETE = 2,
+        DORDAVAN_EVENT_ID_DECODED_DATA = 3,
+        DORDAVAN_EVENT_ID_BATTERY_LEVEL = 4
+    }
+
+    public enum DordavanEventType
+    {
+        DORDAVAN_EVENT_TYPE_NONE = 0,
+        DORDAVAN_EVENT_TYPE_ULONG = 1,
+        DORDAVAN_EVENT_TYPE_DATA = 2,
+        DORDAVAN_EVENT_TYPE_OBJECT = 3
+    }
+
+    public enum DordavanPropertyType
+    {
+        DORDAVAN_PROPERTY_TYPE_NONE = 0
+    }
+
     public class DordavanDataEvent : DordavanEvent
     {
         public DordavanData value;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Foundation;
@@ -257,6 +256,25 @@ namespace BleLib
                 return -109L;                
             }
 
+            return BleResult.BLE_RESULT_SUCCESS;
+        }
+
+        /// <summary>
+        /// Releases the GATT session and the device and detaches the device handlers.
+        /// </summary>
+        public long Disconnect()
+        {
+            Log.Debug($"EchoBleDevice - {nameof(Disconnect)}");
+            GattSession?.Dispose();
+            GattSession = null;
+            if (BluetoothLEDevice != null)
+            {
+                BluetoothLEDevice.ConnectionStatusChanged -= OnDeviceConnectionStatusChanged;
+                BluetoothLEDevice.NameChanged -= OnDeviceNameChanged;
+                BluetoothLEDevice.Dispose();
+                BluetoothLEDevice = null;
+            }
+            IsConnected = false;
             return BleResult.BLE_RESULT_SUCCESS;
         }
 
@@ -768,8 +786,8 @@ namespace BleLib
         #region Test
         public async Task TestPlaySuccessOrFailUiAsync(GattCharacteristicsResult characs, bool success)
         {
-            await PlayLightsAsync(characs, success ? EchoBleProtocol.SUCCESS_SEQ : EchoBleProtocol.ERROR_SEQ);
-            await PlaySoundAsync(characs, success ? EchoBleProtocol.SUCCESS_SEQ : EchoBleProtocol.ERROR_SEQ);
+            await PlayLightsAsync(characs, success ? EchoBleProtocol.UI_SUCCESS : EchoBleProtocol.UI_FAILURE);
+            await PlaySoundAsync(characs, success ? EchoBleProtocol.SOUND_SUCCESS : EchoBleProtocol.SOUND_FAILURE);
         }
         /// <summary>
         /// Will split a hex string into a byte where each two characters is one byte
@@ -986,5 +1004,26 @@ namespace BleLib
             }
         }
         #endregion // EventArgs and Delegates
+    }
+
+    public enum BleDeviceType
+    {
+        ECHO = 1,
+        ECHO_SIBLING = 2,
+        IMAGR = 3,
+        IMAGR6 = 4,
+        NATURE = 5,
+        Moose4 = 6
+    }
+
+    /// <summary>
+    /// Product ids read from the PnP ID characteristic, within 16 bits.
+    /// </summary>
+    public enum BlePnPProductId
+    {
+        IMAGR4 = 0x0A01,
+        IMAGR6 = 0x0A02,
+        NATURE = 0x0A03,
+        Moose4 = 0x0A04
     }
 }

@@ -36,10 +36,13 @@ namespace BleService
             await InitService();
         }
 
-        protected override async void OnStop()
+        /// <summary>
+        /// Waits for DeInitService, because the host ends the process once OnStop returns.
+        /// </summary>
+        protected override void OnStop()
         {
             Log.Debug("VelroRen - OnStop; =======================================================================");
-            await DeInitService();
+            DeInitService().Wait();
         }
 
         // Service Init()
@@ -96,8 +99,8 @@ namespace BleService
         {
             Console.WriteLine("BLEService running as console app in debugger, not as a Windows service");
             Console.WriteLine("Starting service...");
-            // OnStart and OnStop are async void, so these calls return without waiting for init or
-            // deinit to finish.
+            // OnStart is async void, so this call returns without waiting for init to finish; OnStop
+            // waits for deinit.
             this.OnStart(args);
 
             Console.WriteLine("Enter any key to stop service and exit debugger...");
