@@ -651,7 +651,7 @@ namespace BleLib
         public void DisconnectDevices(bool isServiceStopping = true)
         {
             Serilog.Log.Debug("BleManager - DisconnectDevices");
-            foreach (EchoBleDevice d in ConnectedDeviceList)
+            foreach (EchoBleDevice d in ConnectedDeviceList.ToList())
             {
                 // if the service is stopping the mobile application is still running therefor it can
                 // still receive remove event notification upon connection loss

@@ -39,8 +39,8 @@ namespace BleLib
                 // CompleteAdding.
                 foreach (var cmd in _blockingCollectionCommandQueue.GetConsumingEnumerable(_cts.Token))
                 {
-                    if (_cts.IsCancellationRequested)
-                        break;
+                    // A command taken just as DeInitAsync cancels still runs; the enumeration
+                    // ends on its next step.
                     if (cmd == null)
                         continue;
 
