@@ -48,12 +48,22 @@ namespace BleService
         // Service Init()
         private async Task<long> InitService()
         {
-            long result = await StartService();
+            long result = -2;
+            try
+            {
+                result = await StartService();
+            }
+            catch (Exception e)
+            {
+                // Caught here, since OnStart and OnWebSocketConnectionLost are async void and an
+                // exception escaping them ends the process.
+                Log.Error(e, "VelroRen - InitService; StartService Exception: {Exception}", e);
+            }
             Log.Debug($"VelroRen - InitService; StartService result: {result}");
 
-            // Subscribed only after InitAsync completes; if StartService throws, no handler is
-            // attached.
-            manager.WebSocketConnectionLost += OnWebSocketConnectionLost;
+            // Subscribed after InitAsync, also when it threw, so a manager whose web socket opened
+            // is still rebuilt when that connection drops.
+            if (manager != null) manager.WebSocketConnectionLost += OnWebSocketConnectionLost;
             return result;
         }
 
