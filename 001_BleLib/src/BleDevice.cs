@@ -223,14 +223,14 @@ namespace BleLib
 
             IReadOnlyList<GattCharacteristic> characteristicsList = characteristicsResult.GattCharacteristicsResult.Characteristics;
 
-            DirectEventCharacteristic = characteristicsList.Single(c => c.Uuid == S550.DirectEventCharacteristicGuid);
+            DirectEventCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == S550.DirectEventCharacteristicGuid);
             if (DirectEventCharacteristic == null)
             {
                 Log.Error("BleDevice - RegisterDataNotificationsAsync; Error: S550.DirectEventCharacteristicGuid not found");
                 return BLUETOOTH_BAD_CHARACTERISTIC;
             }
 
-            DirectResponseCharacteristic = characteristicsList.Single(c => c.Uuid == S550.DirectResponseCharacteristicGuid);
+            DirectResponseCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == S550.DirectResponseCharacteristicGuid);
             if (DirectResponseCharacteristic == null)
             {
                 Log.Error("BleDevice - RegisterDataNotificationsAsync; Error: S550.DirectResponseCharacteristic not found");
@@ -238,13 +238,13 @@ namespace BleLib
             }
 
             // Both registrations are tried before the check. On failure the code returned is the
-            // event registration's.
+            // first failed registration's.
             long result = await BleLib.Ble.RegisterForNotificationsAsync(DirectEventCharacteristic, dataCallback);
             long resultResponse = await BleLib.Ble.RegisterForNotificationsAsync(DirectResponseCharacteristic, responseCallback);
             if (!BleResult.Success(result) || !BleResult.Success(resultResponse))
             {
                 Log.Error($"BleDevice - RegisterDataNotificationsAsync; Error: register for notifications failed on {DirectResponseCharacteristic.Uuid}");
-                return result;
+                return BleResult.Success(result) ? resultResponse : result;
             }
 
             return SocketErrors.SKTSUCCESS;
@@ -270,7 +270,7 @@ namespace BleLib
                 return characteristicsResult.Result;
             }
             IReadOnlyList<GattCharacteristic> characteristicsList = characteristicsResult.GattCharacteristicsResult.Characteristics;
-            BatteryLevelCharacteristic = characteristicsList.Single(c => c.Uuid == GattCharacteristicUuids.BatteryLevel);
+            BatteryLevelCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == GattCharacteristicUuids.BatteryLevel);
             if (BatteryLevelCharacteristic == null)
             {
                 Log.Error("BleDevice - RegisterBatteryNotificationsAsync; Error: BatteryLevelCharacteristic not found");
@@ -362,10 +362,10 @@ namespace BleLib
             // Only the command waiting in SendDataToDeviceWithResponse gets these bytes. The slot
             // is cleared after use, so a notification with no command waiting is read and then
             // dropped.
-            if (_deviceResponse != null)
+            TaskCompletionSource<byte[]> deviceResponse = Interlocked.Exchange(ref _deviceResponse, null);
+            if (deviceResponse != null)
             {
-                _deviceResponse.TrySetResult(input);
-                _deviceResponse = null;
+                deviceResponse.TrySetResult(input);
             }
         }
 
@@ -549,6 +549,7 @@ namespace BleLib
                         {
                             timersResult = await this.SendDataToDeviceWithResponse(S550BLEProtocol.GET_POWER_OFF_TIMEOUTS);
                         }
+                        req.Result = timersResult.Result;
                         req.property.Array = timersResult.byteValue ?? new byte[0];
                         break;
                     }
@@ -580,14 +581,14 @@ namespace BleLib
                     {
                         req.property.Type = S550.S550PropType.TYPE_BOOL;
                         Task<long> resultSetTrigger = SetTrigger(req.property.Byte);
-                        req.Result = resultSetTrigger.Result;
+                        req.Result = await resultSetTrigger;
                         break;
                     }
                 case S550.S550PropID.DISCONNECT:
                     {
                         req.property.Type = S550.S550PropType.TYPE_BOOL;
                         Task<long> resultSetDisconnect = SetDisconnect();
-                        req.Result = resultSetDisconnect.Result;
+                        req.Result = await resultSetDisconnect;
                         break;
                     }
                 case S550.S550PropID.POWER_MANAGEMENT:
@@ -596,7 +597,7 @@ namespace BleLib
                         // The array must use the mask-plus-timers layout that
                         // SetPowerOffDeviceTimers reads.
                         Task<long> resultSetDeviceTimers = SetPowerOffDeviceTimers(req.property.Array);
-                        req.Result = resultSetDeviceTimers.Result;
+                        req.Result = await resultSetDeviceTimers;
                         break;
                     }
 
@@ -715,11 +716,13 @@ namespace BleLib
             if (service == null)
             {
                 Log.Error("BleDevice - SendDataToDeviceWithResponse; Error: S550.S550ServiceGuid not found in GattServices");
+                return new BleResult.ByteResult(BLUETOOTH_BAD_SERVICE);
             }
 
             GattCharacteristicListResult characResult = await BleLib.Ble.GetCharacteristicsAsync(service); if (!characResult.IsSuccessful())
             {
                 Log.Error($"BleDevice - SendDataToDeviceWithResponse; Error: could not get characteristics for {S550.S550ServiceGuid}");
+                return new BleResult.ByteResult(characResult.Result);
             }
 
             // Only one reply can be waited for at a time. A new call replaces _deviceResponse, and

@@ -134,6 +134,7 @@ namespace BleLib
                     var gattServices = await leDevice.GetGattServicesAsync();
 
                     deviceName = leDevice.Name;
+                    leDevice.Dispose();
                     filteredS550 = deviceName.Contains("Bluetooth");
                     count++;
                     await Task.Delay(1000);
