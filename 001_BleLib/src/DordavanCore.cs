@@ -447,7 +447,7 @@ namespace BleLib
                         {
                             clientHandle = (long)handleToken;
                             Task<long> resSocket = CreateWebSocket(clientHandle);
-                            Task<long> resSocketTask = resSocket.ContinueWith(resSocket =>
+                            return resSocket.ContinueWith(resSocket =>
                             {
                                 if (!SktErrors.SKTSUCCESS(resSocket.Result))
                                 {
@@ -471,8 +471,8 @@ namespace BleLib
                         }
                     }
                 }
-                return res.Result.Result;
-            });
+                return Task.FromResult(res.Result.Result);
+            }).Unwrap();
             return task;
         }
 

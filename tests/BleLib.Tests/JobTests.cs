@@ -22,6 +22,15 @@ namespace BleLib.Tests
             Assert.Equal(Handle(client), (long)s.ManagerOpen["params"]["handle"]);
             // The service's requests come over the web socket.
             Assert.Equal(ManagerType, (int)Value(await s.GetAsync(s.ManagerHandle, ID.DeviceTypeAndSubType)));
+
+            // A reverse client whose web socket the service refuses (closed before it connects) fails the start.
+            await s.StopAsync();
+            s.Host.Output += line =>
+            {
+                if (line.StartsWith("< reverse client handle="))
+                    new System.Net.Http.HttpClient().PostAsync(World.Url, new System.Net.Http.StringContent($"{{\"method\":\"troyclose\",\"params\":{{\"handle\":{s.Host.Handles.Keys.Max()}}}}}")).Wait();
+            };
+            Assert.NotEqual(0, await new BleManager(Serilog.Core.Logger.None).InitAsync());
         }
 
         [Fact]
