@@ -496,8 +496,8 @@ namespace BleLib
         }
 
         /// <summary>
-        /// The handle from result.handle is cast to int. A success without a handle sets -11, and
-        /// no other code is copied into hr.
+        /// The handle from result.handle is cast to int. The reply's code is copied into hr, and a
+        /// success without a handle sets -11.
         /// </summary>
         public Task<HandleResult> OpenDeviceAsync(DordavanOpenDeviceRequest request, CancellationToken cancellationToken = new CancellationToken())
         {
@@ -512,7 +512,7 @@ namespace BleLib
             Task<RequestResult> result = RequestAsync(waitForOfflineResponse, json, cancellationToken);
             Task<HandleResult> result2 = result.ContinueWith(res =>
             {
-                HandleResult hr = new();
+                HandleResult hr = new() { Result = res.Result.Result };
                 if (SktErrors.SKTSUCCESS(res.Result.Result))
                 {
                     if (res.Result.JsonResult["result"] != null)
