@@ -485,7 +485,7 @@ namespace BleLib
 
             request.id = GetJsonId();
             string json = JsonConvert.SerializeObject(request);
-            long result = await ((ICaptureDevice)this).OpenAsync(json);
+            long result = await ((ICaptureDevice)this).OpenAsync(json, cancellationToken);
             if (SktErrors.SKTSUCCESS(result)) {
                 StartWebSocketMonitoring();
             }
