@@ -239,8 +239,8 @@ namespace BleLib
         }
 
         /// <summary>
-        /// params.property, params.handle and params.appId are required, and a missing one gives
-        /// -38. Otherwise Result comes from ChangeKey or RetrieveCaptureProperty. On any failure
+        /// params.property, params.handle (a number) and params.appId are required, and a missing
+        /// one gives -38. Otherwise Result comes from ChangeKey or RetrieveCaptureProperty. On any failure
         /// the plain DordavanPropertyRequest is returned, so callers must check Result before relying
         /// on its type.
         /// </summary>
@@ -252,8 +252,8 @@ namespace BleLib
             DordavanPropertyRequest req = new DordavanPropertyRequest();
 
             // Validate required Json keys exist, just to be safe
-            bool requiredFields = (jsonObject["params"]["property"] != null &&
-                    jsonObject["params"]["handle"] != null &&
+            bool requiredFields = (jsonObject["params"] is JObject && jsonObject["params"]["property"] != null &&
+                    jsonObject["params"]["handle"]?.Type == JTokenType.Integer &&
                     jsonObject["params"]["appId"] != null);
             if (requiredFields)
             {
@@ -309,7 +309,7 @@ namespace BleLib
             DordavanNotifyDevice ntfy = new DordavanNotifyDevice();
 
             // Validate required Json keys exist, just to be safe
-            bool requiredFields = (jsonObject["params"]["handle"] != null &&
+            bool requiredFields = (jsonObject["params"] is JObject && jsonObject["params"]["handle"]?.Type == JTokenType.Integer &&
                     jsonObject["params"]["appId"] != null &&
                     jsonObject["params"]["guid"] != null);
             
