@@ -78,6 +78,8 @@ namespace BleLib
 
             // Stop at the first failed step and return its code unchanged to the caller.
             if (!SktErrors.SKTSUCCESS(result)) return result;
+            // From here DeInitAsync releases the client even when a later step fails.
+            _isInitialized = true;
 
             try
             {
@@ -155,8 +157,7 @@ namespace BleLib
             // teardown do not restart discovery.
             _isDeInitializing = true;
 
-            // -19 is returned when InitAsync never completed; in that case nothing was subscribed
-            // or created that needs releasing.
+            // -19 is returned when InitAsync never opened the client.
             if (!_isInitialized)
             {
                 Serilog.Log.Debug("BleManager - DeInitAsync; not initialized");
@@ -175,8 +176,8 @@ namespace BleLib
             CurrentAppId = BleConstants.APPID_NONE;
             // Discovery must stop before BleDiscovery is released, because the command handler was
             // built with that same discovery object.
-            await _commandHandler.StopDiscoverTaskAsync();
-            _bleDiscovery.DeInit();
+            if (_commandHandler != null) await _commandHandler.StopDiscoverTaskAsync();
+            _bleDiscovery?.DeInit();
             _bleDiscovery = null;
 
             _bleRadioMonitor.RadioStateChanged -= OnRadioStateChanged;
@@ -189,7 +190,7 @@ namespace BleLib
 
             FavoritesService.DeInit();
 
-            await _commandHandler.DeinitAsync();
+            if (_commandHandler != null) await _commandHandler.DeinitAsync();
             _commandHandler = null;
 
             // When the service is not stopping, the device manager's removal notice is suppressed
