@@ -370,10 +370,9 @@ namespace BleLib
                     Serilog.Log.Debug($"BleManager - OnDeviceDisconnected; dordavan client NotifyDeviceRemovalAsync result: {result}");
                 }
 
-                // BatteryLevelChange is not unsubscribed here, unlike the other two handlers
-                // attached in RegisterAndNotifyDevice.
                 device.DataArrival -= OnDataArrival;
                 device.DeviceDisconnected -= OnDeviceDisconnected;
+                device.BatteryLevelChange -= OnBatteryLevelChange;
                 device.DeInit();
                 device = null;
 
