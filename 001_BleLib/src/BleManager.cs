@@ -489,13 +489,11 @@ namespace BleLib
         ///////////////////////////////////////////////        
         public async void OnNotifyDeviceOpened(object sender, DordavanNotifyDevice msg)
         {
-            // CurrentAppId is set before the GUID is checked, so opening a single device also
-            // switches the current app id.
-            CurrentAppId = msg.appId;
             // Opening the device manager GUID makes the sender's app id current and starts
             // discovery; opening any other GUID only marks an already connected device as open.
             if (msg.guid == DeviceManager.GUID)
             {
+                CurrentAppId = msg.appId;
                 long result = await DoDiscoveryAsync();
             }
             else
