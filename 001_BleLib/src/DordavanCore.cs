@@ -239,8 +239,8 @@ namespace BleLib
         }
 
         /// <summary>
-        /// params.property, params.handle and params.appId are required, and a missing one gives
-        /// -38. Otherwise Result comes from ChangeKey or RetrieveCaptureProperty. On any failure
+        /// params.property, params.handle (a number) and params.appId are required, and a missing
+        /// one gives -38. Otherwise Result comes from ChangeKey or RetrieveCaptureProperty. On any failure
         /// the plain DordavanPropertyRequest is returned, so callers must check Result before relying
         /// on its type.
         /// </summary>
@@ -252,8 +252,8 @@ namespace BleLib
             DordavanPropertyRequest req = new DordavanPropertyRequest();
 
             // Validate required Json keys exist, just to be safe
-            bool requiredFields = (jsonObject["params"]["property"] != null &&
-                    jsonObject["params"]["handle"] != null &&
+            bool requiredFields = (jsonObject["params"] is JObject && jsonObject["params"]["property"] != null &&
+                    jsonObject["params"]["handle"]?.Type == JTokenType.Integer &&
                     jsonObject["params"]["appId"] != null);
             if (requiredFields)
             {
@@ -309,7 +309,7 @@ namespace BleLib
             DordavanNotifyDevice ntfy = new DordavanNotifyDevice();
 
             // Validate required Json keys exist, just to be safe
-            bool requiredFields = (jsonObject["params"]["handle"] != null &&
+            bool requiredFields = (jsonObject["params"] is JObject && jsonObject["params"]["handle"]?.Type == JTokenType.Integer &&
                     jsonObject["params"]["appId"] != null &&
                     jsonObject["params"]["guid"] != null);
             
@@ -447,7 +447,7 @@ namespace BleLib
                         {
                             clientHandle = (long)handleToken;
                             Task<long> resSocket = CreateWebSocket(clientHandle);
-                            Task<long> resSocketTask = resSocket.ContinueWith(resSocket =>
+                            return resSocket.ContinueWith(resSocket =>
                             {
                                 if (!SktErrors.SKTSUCCESS(resSocket.Result))
                                 {
@@ -471,8 +471,8 @@ namespace BleLib
                         }
                     }
                 }
-                return res.Result.Result;
-            });
+                return Task.FromResult(res.Result.Result);
+            }).Unwrap();
             return task;
         }
 
@@ -485,7 +485,7 @@ namespace BleLib
 
             request.id = GetJsonId();
             string json = JsonConvert.SerializeObject(request);
-            long result = await ((ICaptureDevice)this).OpenAsync(json);
+            long result = await ((ICaptureDevice)this).OpenAsync(json, cancellationToken);
             if (SktErrors.SKTSUCCESS(result)) {
                 StartWebSocketMonitoring();
             }
@@ -496,8 +496,8 @@ namespace BleLib
         }
 
         /// <summary>
-        /// The handle from result.handle is cast to int. A success without a handle sets -11, and
-        /// no other code is copied into hr.
+        /// The handle from result.handle is cast to int. The reply's code is copied into hr, and a
+        /// success without a handle sets -11.
         /// </summary>
         public Task<HandleResult> OpenDeviceAsync(DordavanOpenDeviceRequest request, CancellationToken cancellationToken = new CancellationToken())
         {
@@ -512,7 +512,7 @@ namespace BleLib
             Task<RequestResult> result = RequestAsync(waitForOfflineResponse, json, cancellationToken);
             Task<HandleResult> result2 = result.ContinueWith(res =>
             {
-                HandleResult hr = new();
+                HandleResult hr = new() { Result = res.Result.Result };
                 if (SktErrors.SKTSUCCESS(res.Result.Result))
                 {
                     if (res.Result.JsonResult["result"] != null)
