@@ -28,7 +28,10 @@ namespace BleLib.Tests
             s.Host.Output += line =>
             {
                 if (line.StartsWith("< reverse client handle="))
-                    new System.Net.Http.HttpClient().PostAsync(World.Url, new System.Net.Http.StringContent($"{{\"method\":\"troyclose\",\"params\":{{\"handle\":{s.Host.Handles.Keys.Max()}}}}}")).Wait();
+                {
+                    string close = $"{{\"method\":\"troyclose\",\"params\":{{\"handle\":{s.Host.Handles.Keys.Max()}}}}}";
+                    new System.Net.Http.HttpClient().PostAsync(World.Url, new System.Net.Http.StringContent(close)).Wait();
+                }
             };
             Assert.NotEqual(0, await new BleManager(Serilog.Core.Logger.None).InitAsync());
         }
