@@ -534,16 +534,16 @@ namespace BleLib
         }
 
         /// <summary>
-        /// Builds the product id with the byte at index 3 as the high byte and index 4 as the low
-        /// byte. Example: bytes [.., .., .., 0x12, 0x34] give 0x1234. Input shorter than 5 bytes
-        /// throws IndexOutOfRangeException.
+        /// Builds the little-endian product id with the byte at index 3 as the low byte and index 4
+        /// as the high byte. Example: bytes [.., .., .., 0x34, 0x12] give 0x1234. Input shorter than
+        /// 5 bytes throws IndexOutOfRangeException.
         /// </summary>
         private ushort FormatPnpId(byte[] pnpId)
         {
             ushort productId = 0;
-            productId = (ushort)(productId | pnpId[PNP_PRODUCT_ID_MSB_INDEX]);
+            productId = (ushort)(productId | pnpId[PNP_PRODUCT_ID_LSB_INDEX]);
             // The cast to ushort drops any bits above 16, so only the two selected bytes are kept.
-            productId = (ushort)(productId | pnpId[PNP_PRODUCT_ID_LSB_INDEX] << PNP_PRODUCT_ID_SHIFT);
+            productId = (ushort)(productId | pnpId[PNP_PRODUCT_ID_MSB_INDEX] << PNP_PRODUCT_ID_SHIFT);
             
             return productId;
         }
