@@ -150,16 +150,16 @@ namespace BleLib
         }
 
         /// <summary>
-        /// The protocol is cleared before disconnecting, so any data notification still arriving
-        /// afterwards fails in OnDataValueChanged.
+        /// The protocol is cleared only after disconnecting, so a data notification arriving until
+        /// then still finds it in OnDataValueChanged.
         /// </summary>
         public void DeInit()
         {
             Log.Debug($"EchoBleDevice - DeInit");
 
-            mProtocol = null;
-
             Disconnect();
+
+            mProtocol = null;
         }
 
         /// <summary>
