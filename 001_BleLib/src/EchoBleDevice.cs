@@ -311,14 +311,14 @@ namespace BleLib
             var characteristicsList = characteristicsResult.GattCharacteristicsResult.Characteristics;
 
             // Sanity check - if null we have something wrong
-            DirectEventCharacteristic = characteristicsList.Single(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_EVENT_CHARACTERISTIC, lowercase: true));
+            DirectEventCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_EVENT_CHARACTERISTIC, lowercase: true));
             if (DirectEventCharacteristic == null) 
             {
                 Log.Error($"EchoBleDevice - {nameof(RegisterDataNotificationsAsync)}; Error: {OPEN_SERVICE_DIRECT_EVENT_CHARACTERISTIC} not found");
                 return BleResult.BLE_RESULT_NO_CHARACTERISTIC;
             }
 
-            DirectResponseCharacteristic = characteristicsList.Single(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_RESPONSE_CHARACTERISTIC, lowercase: true));
+            DirectResponseCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_RESPONSE_CHARACTERISTIC, lowercase: true));
             if (DirectResponseCharacteristic == null)
             {
                 Log.Error($"EchoBleDevice - {nameof(RegisterDataNotificationsAsync)}; Error: {OPEN_SERVICE_DIRECT_RESPONSE_CHARACTERISTIC} not found");
@@ -327,13 +327,12 @@ namespace BleLib
 
             var result = await Ble.RegisterForNotificationsAsync(DirectEventCharacteristic, dataCallback);
             var resultResponse = await Ble.RegisterForNotificationsAsync(DirectResponseCharacteristic, responseCallback);
-            // Both registrations are always attempted. If either fails, the event-registration
-            // code is returned, which may be a success code when only the response registration
-            // failed.
+            // Both registrations are always attempted. If either fails, the code of the first
+            // failed registration is returned.
             if (!BleResult.Success(result) || !BleResult.Success(resultResponse))
             {
                 Log.Error($"EchoBleDevice - {nameof(RegisterDataNotificationsAsync)}; Error: register for notifications failed on {DirectResponseCharacteristic.Uuid}");
-                return result;
+                return BleResult.Success(result) ? resultResponse : result;
             }
 
             return BleResult.BLE_RESULT_SUCCESS;
@@ -361,16 +360,15 @@ namespace BleLib
 
             var characteristicsList = characteristicsResult.GattCharacteristicsResult.Characteristics;
 
-            BatteryLevelCharacteristic = characteristicsList.Single(c => c.Uuid == GattCharacteristicUuids.BatteryLevel);
+            BatteryLevelCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == GattCharacteristicUuids.BatteryLevel);
             if (BatteryLevelCharacteristic == null)
             {
                 Log.Error($"EchoBleDevice - {nameof(RegisterBatteryNotificationsAsync)}; Error: BatteryLevelCharacteristic not found");
                 return BleResult.BLE_RESULT_NO_CHARACTERISTIC;
             }
 
-            // The registration result is not checked; success is reported regardless.
             var result = await Ble.RegisterForNotificationsAsync(BatteryLevelCharacteristic, dataCallback);            
-            return BleResult.BLE_RESULT_SUCCESS;
+            return result;
         }
 
         /// <summary>
@@ -408,12 +406,9 @@ namespace BleLib
             var value = new byte[args.CharacteristicValue.Length];
             reader.ReadBytes(value);
 
-            // Set the data response to unblock the calling method to read the raw data
-            if (_deviceResponse != null)
-            {
-                _deviceResponse.TrySetResult(value);
-                _deviceResponse = null;
-            }
+            // Set the data response to unblock the calling method to read the raw data; the waiter
+            // is taken and cleared in one step, so a request publishing a new one is not cleared.
+            Interlocked.Exchange(ref _deviceResponse, null)?.TrySetResult(value);
         }
 
         /// <summary>
@@ -705,11 +700,13 @@ namespace BleLib
             if (service == null)
             {
                 Log.Error($"EchoBleDevice- SendDataToDevice; Error: {ECHO_DEVICE_SERVICE_UUID} not found in {nameof(GattServices)}");
+                return new BleResult.ByteResult(BleResult.BLE_RESULT_NO_SERVICE);
             }
             var characResult = await Ble.GetCharacteristicsAsync(service);
             if (!characResult.IsSuccessful())
             {
                 Log.Error($"EchoBleDevice - SendDataToDevice; Error: could not get characteristics for {ECHO_DEVICE_SERVICE_UUID}");
+                return new BleResult.ByteResult(characResult.Result);
             }
 
             // A new completion source is published before the write. That way a response arriving
@@ -937,7 +934,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Type: {DeviceType}");
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; guid: {GUID}");            
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; UUID: {UniqueDeviceIdentifier}");
-            Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Battery level: {BatteryLevel}%");
+            Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Battery level: {(BatteryLevel >> BATTERY_LEVEL_CURRENT_SHIFT) & 0xFF}%");
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Software version: {SoftwareVersion}");
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Firmware version: {FirmwareVersion}");
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Hardware version: {HardwareVersion}");
