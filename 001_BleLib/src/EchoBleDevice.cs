@@ -797,7 +797,7 @@ namespace BleLib
 
             String hexString = "C05B002DB0C104A0030101C207046CDEAA105780C31C68747470733A2F2F7777772E70726F73706563747061726B2E6F7267";
             byte[] bytes = BleUtil.StringToByteArray(hexString);
-            var protocol = new EchoBleProtocol(null);
+            var protocol = new EchoBleProtocol(new EchoBleDevice());
             long result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -822,7 +822,7 @@ namespace BleLib
             String dataString = "C15B03B3B0C10420030101C207045A394AF75780C38203A02122232425262728292A2B2C2D2E2F303132333435363738393A3B3C3D3E3F404142434445464748494A4B4C4D4E4F505152535455565758595A5B5C5D5E5F606162636465666768696A6B6C6D6E6F707172737475767778797A7B7C7D7EC2A0C2A1C2A2C2A3C2A4C2A5C2A6C2A7C2A8C2A9C2AAC2ABC2ACC2AEC2AFC2B0C2B1C2B2C2B3C2B4C2B5C2B6C2B7C2B8C2B9C2BAC2BBC2BCC2BDC2BEC2BFC380C381C382C383C384C385C386C387C388C389C38AC38BC38CC38DC38EC38FC390C391C392C393C394C395C396C397C398C399C39AC39BC39CC39DC39EC39FC3A0C3A1C3A2C3A3C3A4C3A5C3A6C3A7C3A8C3A9C3AAC3ABC3ACC3ADC3AEC3AFC3B0C3B1C3B2C3B3C3B4C3B5C3B6C3B7C3B8C3B9C3BAC3BBC3BCC3BDC3BEC3BFC482C483C484C485C486C487C48CC48DC48EC48FC490C491C498C499C49AC49BC4B9C4BAC4BDC4BEC581C582C583C584C587C588C590C591C592C593C594C595C598C599C59AC59BC59EC59FC5A0C5A1C5A2C5A3C5A4C5A5C5AEC5AFC5B0C5B1C5B8C5B9C5BAC5BBC5BCC5BDC5BEC692CB86CB87CB98CB99CB9BCB9CCB9DE28093E28094E28098E28099E2809AE2809CE2809DE2809EE280A0E280A1E280A2E280A6E280B0E280B9E280BAE282ACE284A20A0AC2A00A0A2122232425262728292A2B2C2D2E2F303132333435363738393A3B3C3D3E3F404142434445464748494A4B4C4D4E4F505152535455565758595A5B5C5D5E5F606162636465666768696A6B6C6D6E6F707172737475767778797A7B7C7D7EC2A0C2A1C2A2C2A3C2A4C2A5C2A6C2A7C2A8C2A9C2AAC2ABC2ACC2AEC2AFC2B0C2B1C2B2C2B3C2B4C2B5C2B6C2B7C2B8C2B9C2BAC2BBC2BCC2BDC2BEC2BFC380C381C382C383C384C385C386C387C388C389C38AC38BC38CC38DC38EC38FC390C391C392C393C394C395C396C397C398C399C39AC39BC39CC39DC39EC39FC3A0C3A1C3A2C3A3C3A4C3A5C3A6C3A7C3A8C3A9C3AAC3ABC3ACC3ADC3AEC3AFC3B0C3B1C3B2C3B3C3B4C3B5C3B6C3B7C3B8C3B9C3BAC3BBC3BCC3BDC3BEC3BFC482C483C484C485C486C487C48CC48DC48EC48FC490C491C498C499C49AC49BC4B9C4BAC4BDC4BEC581C582C583C584C587C588C590C591C592C593C594C595C598C599C59AC59BC59EC59FC5A0C5A1C5A2C5A3C5A4C5A5C5AEC5AFC5B0C5B1C5B8C5B9C5BAC5BBC5BCC5BDC5BEC692CB86CB87CB98CB99CB9BCB9CCB9DE28093E28094E28098E28099E2809AE2809CE2809DE2809EE280A0E280A1E280A2E280A6E280B0E280B9E280BAE282ACE284A2";
             byte[] bytes = BleUtil.StringToByteArray(dataString);
 
-            var protocol = new EchoBleProtocol(null);
+            var protocol = new EchoBleProtocol(new EchoBleDevice());
             long result;
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
@@ -837,7 +837,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; ---- https://www.prospectpark.org ----");
             dataString = "C05B002DB0C104A0030101C207046CDEAA105780C31C68747470733A2F2F7777772E70726F73706563747061726B2E6F7267";
             bytes = BleUtil.StringToByteArray(dataString);
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -851,7 +851,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; error: message type code != data event");
             dataString = "C05B002DFFC104A0030101C207046CDEAA105780C31C68747470733A2F2F7777772E70726F73706563747061726B2E6F7267";
             bytes = BleUtil.StringToByteArray(dataString);
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -865,7 +865,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; error: data tag length set but no data");
             dataString = "C05B002DB0C104A0030101C207046CDEAA105780C31C";
             bytes = BleUtil.StringToByteArray(dataString);
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -879,7 +879,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; error: data > length");
             dataString = "C05B002DB0C104A0030101C207046CDEAA105780C31C68747470733A2F2F7777772E70726F73706563747061726B2E6F72677061726B2E6F7267";
             bytes = BleUtil.StringToByteArray(dataString);
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -893,7 +893,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; error: data < length");
             dataString = "C05B002DB0C104A0030101C207046CDEAA105780C31C68747470733A2F2F7777772E70726F73706563747061726B";
             bytes = BleUtil.StringToByteArray(dataString);
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -907,7 +907,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; error - data < length");
             // An empty input checks how the parser handles zero-length data.
             bytes = new byte[0];
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
