@@ -150,16 +150,16 @@ namespace BleLib
         }
 
         /// <summary>
-        /// The protocol is cleared before disconnecting, so any data notification still arriving
-        /// afterwards fails in OnDataValueChanged.
+        /// The protocol is cleared only after disconnecting, so a data notification arriving until
+        /// then still finds it in OnDataValueChanged.
         /// </summary>
         public void DeInit()
         {
             Log.Debug($"EchoBleDevice - DeInit");
 
-            mProtocol = null;
-
             Disconnect();
+
+            mProtocol = null;
         }
 
         /// <summary>
@@ -311,14 +311,14 @@ namespace BleLib
             var characteristicsList = characteristicsResult.GattCharacteristicsResult.Characteristics;
 
             // Sanity check - if null we have something wrong
-            DirectEventCharacteristic = characteristicsList.Single(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_EVENT_CHARACTERISTIC, lowercase: true));
+            DirectEventCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_EVENT_CHARACTERISTIC, lowercase: true));
             if (DirectEventCharacteristic == null) 
             {
                 Log.Error($"EchoBleDevice - {nameof(RegisterDataNotificationsAsync)}; Error: {OPEN_SERVICE_DIRECT_EVENT_CHARACTERISTIC} not found");
                 return BleResult.BLE_RESULT_NO_CHARACTERISTIC;
             }
 
-            DirectResponseCharacteristic = characteristicsList.Single(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_RESPONSE_CHARACTERISTIC, lowercase: true));
+            DirectResponseCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_RESPONSE_CHARACTERISTIC, lowercase: true));
             if (DirectResponseCharacteristic == null)
             {
                 Log.Error($"EchoBleDevice - {nameof(RegisterDataNotificationsAsync)}; Error: {OPEN_SERVICE_DIRECT_RESPONSE_CHARACTERISTIC} not found");
@@ -327,13 +327,12 @@ namespace BleLib
 
             var result = await Ble.RegisterForNotificationsAsync(DirectEventCharacteristic, dataCallback);
             var resultResponse = await Ble.RegisterForNotificationsAsync(DirectResponseCharacteristic, responseCallback);
-            // Both registrations are always attempted. If either fails, the event-registration
-            // code is returned, which may be a success code when only the response registration
-            // failed.
+            // Both registrations are always attempted. If either fails, the code of the first
+            // failed registration is returned.
             if (!BleResult.Success(result) || !BleResult.Success(resultResponse))
             {
                 Log.Error($"EchoBleDevice - {nameof(RegisterDataNotificationsAsync)}; Error: register for notifications failed on {DirectResponseCharacteristic.Uuid}");
-                return result;
+                return BleResult.Success(result) ? resultResponse : result;
             }
 
             return BleResult.BLE_RESULT_SUCCESS;
@@ -361,16 +360,15 @@ namespace BleLib
 
             var characteristicsList = characteristicsResult.GattCharacteristicsResult.Characteristics;
 
-            BatteryLevelCharacteristic = characteristicsList.Single(c => c.Uuid == GattCharacteristicUuids.BatteryLevel);
+            BatteryLevelCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == GattCharacteristicUuids.BatteryLevel);
             if (BatteryLevelCharacteristic == null)
             {
                 Log.Error($"EchoBleDevice - {nameof(RegisterBatteryNotificationsAsync)}; Error: BatteryLevelCharacteristic not found");
                 return BleResult.BLE_RESULT_NO_CHARACTERISTIC;
             }
 
-            // The registration result is not checked; success is reported regardless.
             var result = await Ble.RegisterForNotificationsAsync(BatteryLevelCharacteristic, dataCallback);            
-            return BleResult.BLE_RESULT_SUCCESS;
+            return result;
         }
 
         /// <summary>
@@ -408,12 +406,9 @@ namespace BleLib
             var value = new byte[args.CharacteristicValue.Length];
             reader.ReadBytes(value);
 
-            // Set the data response to unblock the calling method to read the raw data
-            if (_deviceResponse != null)
-            {
-                _deviceResponse.TrySetResult(value);
-                _deviceResponse = null;
-            }
+            // Set the data response to unblock the calling method to read the raw data; the waiter
+            // is taken and cleared in one step, so a request publishing a new one is not cleared.
+            Interlocked.Exchange(ref _deviceResponse, null)?.TrySetResult(value);
         }
 
         /// <summary>
@@ -534,16 +529,16 @@ namespace BleLib
         }
 
         /// <summary>
-        /// Builds the product id with the byte at index 3 as the high byte and index 4 as the low
-        /// byte. Example: bytes [.., .., .., 0x12, 0x34] give 0x1234. Input shorter than 5 bytes
-        /// throws IndexOutOfRangeException.
+        /// Builds the little-endian product id with the byte at index 3 as the low byte and index 4
+        /// as the high byte. Example: bytes [.., .., .., 0x34, 0x12] give 0x1234. Input shorter than
+        /// 5 bytes throws IndexOutOfRangeException.
         /// </summary>
         private ushort FormatPnpId(byte[] pnpId)
         {
             ushort productId = 0;
-            productId = (ushort)(productId | pnpId[PNP_PRODUCT_ID_MSB_INDEX]);
+            productId = (ushort)(productId | pnpId[PNP_PRODUCT_ID_LSB_INDEX]);
             // The cast to ushort drops any bits above 16, so only the two selected bytes are kept.
-            productId = (ushort)(productId | pnpId[PNP_PRODUCT_ID_LSB_INDEX] << PNP_PRODUCT_ID_SHIFT);
+            productId = (ushort)(productId | pnpId[PNP_PRODUCT_ID_MSB_INDEX] << PNP_PRODUCT_ID_SHIFT);
             
             return productId;
         }
@@ -705,11 +700,13 @@ namespace BleLib
             if (service == null)
             {
                 Log.Error($"EchoBleDevice- SendDataToDevice; Error: {ECHO_DEVICE_SERVICE_UUID} not found in {nameof(GattServices)}");
+                return new BleResult.ByteResult(BleResult.BLE_RESULT_NO_SERVICE);
             }
             var characResult = await Ble.GetCharacteristicsAsync(service);
             if (!characResult.IsSuccessful())
             {
                 Log.Error($"EchoBleDevice - SendDataToDevice; Error: could not get characteristics for {ECHO_DEVICE_SERVICE_UUID}");
+                return new BleResult.ByteResult(characResult.Result);
             }
 
             // A new completion source is published before the write. That way a response arriving
@@ -743,10 +740,9 @@ namespace BleLib
             }
             catch(Exception)
             {
-                // On timeout the write status is still returned, so a successful write with no
-                // response comes back as a success code carrying a null byteValue. Callers must
-                // check byteValue, not only the result code.
-                var bleResult = new BleResult.ByteResult(result);                
+                // On timeout a successful write with no response is reported as a read error, and
+                // a failed write keeps its write status; byteValue stays null either way.
+                var bleResult = new BleResult.ByteResult(BleResult.Success(result) ? BleResult.GattReadError : result);                
                 return bleResult;
             }            
         }
@@ -801,7 +797,7 @@ namespace BleLib
 
             String hexString = "C05B002DB0C104A0030101C207046CDEAA105780C31C68747470733A2F2F7777772E70726F73706563747061726B2E6F7267";
             byte[] bytes = BleUtil.StringToByteArray(hexString);
-            var protocol = new EchoBleProtocol(null);
+            var protocol = new EchoBleProtocol(new EchoBleDevice());
             long result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -826,7 +822,7 @@ namespace BleLib
             String dataString = "C15B03B3B0C10420030101C207045A394AF75780C38203A02122232425262728292A2B2C2D2E2F303132333435363738393A3B3C3D3E3F404142434445464748494A4B4C4D4E4F505152535455565758595A5B5C5D5E5F606162636465666768696A6B6C6D6E6F707172737475767778797A7B7C7D7EC2A0C2A1C2A2C2A3C2A4C2A5C2A6C2A7C2A8C2A9C2AAC2ABC2ACC2AEC2AFC2B0C2B1C2B2C2B3C2B4C2B5C2B6C2B7C2B8C2B9C2BAC2BBC2BCC2BDC2BEC2BFC380C381C382C383C384C385C386C387C388C389C38AC38BC38CC38DC38EC38FC390C391C392C393C394C395C396C397C398C399C39AC39BC39CC39DC39EC39FC3A0C3A1C3A2C3A3C3A4C3A5C3A6C3A7C3A8C3A9C3AAC3ABC3ACC3ADC3AEC3AFC3B0C3B1C3B2C3B3C3B4C3B5C3B6C3B7C3B8C3B9C3BAC3BBC3BCC3BDC3BEC3BFC482C483C484C485C486C487C48CC48DC48EC48FC490C491C498C499C49AC49BC4B9C4BAC4BDC4BEC581C582C583C584C587C588C590C591C592C593C594C595C598C599C59AC59BC59EC59FC5A0C5A1C5A2C5A3C5A4C5A5C5AEC5AFC5B0C5B1C5B8C5B9C5BAC5BBC5BCC5BDC5BEC692CB86CB87CB98CB99CB9BCB9CCB9DE28093E28094E28098E28099E2809AE2809CE2809DE2809EE280A0E280A1E280A2E280A6E280B0E280B9E280BAE282ACE284A20A0AC2A00A0A2122232425262728292A2B2C2D2E2F303132333435363738393A3B3C3D3E3F404142434445464748494A4B4C4D4E4F505152535455565758595A5B5C5D5E5F606162636465666768696A6B6C6D6E6F707172737475767778797A7B7C7D7EC2A0C2A1C2A2C2A3C2A4C2A5C2A6C2A7C2A8C2A9C2AAC2ABC2ACC2AEC2AFC2B0C2B1C2B2C2B3C2B4C2B5C2B6C2B7C2B8C2B9C2BAC2BBC2BCC2BDC2BEC2BFC380C381C382C383C384C385C386C387C388C389C38AC38BC38CC38DC38EC38FC390C391C392C393C394C395C396C397C398C399C39AC39BC39CC39DC39EC39FC3A0C3A1C3A2C3A3C3A4C3A5C3A6C3A7C3A8C3A9C3AAC3ABC3ACC3ADC3AEC3AFC3B0C3B1C3B2C3B3C3B4C3B5C3B6C3B7C3B8C3B9C3BAC3BBC3BCC3BDC3BEC3BFC482C483C484C485C486C487C48CC48DC48EC48FC490C491C498C499C49AC49BC4B9C4BAC4BDC4BEC581C582C583C584C587C588C590C591C592C593C594C595C598C599C59AC59BC59EC59FC5A0C5A1C5A2C5A3C5A4C5A5C5AEC5AFC5B0C5B1C5B8C5B9C5BAC5BBC5BCC5BDC5BEC692CB86CB87CB98CB99CB9BCB9CCB9DE28093E28094E28098E28099E2809AE2809CE2809DE2809EE280A0E280A1E280A2E280A6E280B0E280B9E280BAE282ACE284A2";
             byte[] bytes = BleUtil.StringToByteArray(dataString);
 
-            var protocol = new EchoBleProtocol(null);
+            var protocol = new EchoBleProtocol(new EchoBleDevice());
             long result;
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
@@ -841,7 +837,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; ---- https://www.prospectpark.org ----");
             dataString = "C05B002DB0C104A0030101C207046CDEAA105780C31C68747470733A2F2F7777772E70726F73706563747061726B2E6F7267";
             bytes = BleUtil.StringToByteArray(dataString);
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -855,7 +851,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; error: message type code != data event");
             dataString = "C05B002DFFC104A0030101C207046CDEAA105780C31C68747470733A2F2F7777772E70726F73706563747061726B2E6F7267";
             bytes = BleUtil.StringToByteArray(dataString);
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -869,7 +865,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; error: data tag length set but no data");
             dataString = "C05B002DB0C104A0030101C207046CDEAA105780C31C";
             bytes = BleUtil.StringToByteArray(dataString);
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -883,7 +879,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; error: data > length");
             dataString = "C05B002DB0C104A0030101C207046CDEAA105780C31C68747470733A2F2F7777772E70726F73706563747061726B2E6F72677061726B2E6F7267";
             bytes = BleUtil.StringToByteArray(dataString);
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -897,7 +893,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; error: data < length");
             dataString = "C05B002DB0C104A0030101C207046CDEAA105780C31C68747470733A2F2F7777772E70726F73706563747061726B";
             bytes = BleUtil.StringToByteArray(dataString);
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -911,7 +907,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(TestParsing)}; error - data < length");
             // An empty input checks how the parser handles zero-length data.
             bytes = new byte[0];
-            protocol = new EchoBleProtocol(null);
+            protocol = new EchoBleProtocol(new EchoBleDevice());
             result = protocol.AddDecodedData(bytes, out scanData);
             if (result == BleResult.BLE_RESULT_IMAGE_SLICE && scanData != null)
             {
@@ -938,7 +934,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Type: {DeviceType}");
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; guid: {GUID}");            
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; UUID: {UniqueDeviceIdentifier}");
-            Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Battery level: {BatteryLevel}%");
+            Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Battery level: {(BatteryLevel >> BATTERY_LEVEL_CURRENT_SHIFT) & 0xFF}%");
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Software version: {SoftwareVersion}");
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Firmware version: {FirmwareVersion}");
             Log.Debug($"EchoBleDevice - {nameof(ShowProperties)}; Hardware version: {HardwareVersion}");
