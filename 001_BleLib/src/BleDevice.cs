@@ -97,8 +97,8 @@ namespace BleLib
         public void DeInit()
         {
             Log.Debug("BleDevice - DeInit");
-            mProtocol = null;
             Disconnect();
+            mProtocol = null;
         }
 
         public async Task<long> ConnectAsync()
@@ -733,7 +733,7 @@ namespace BleLib
             _deviceResponse = byteResponse;
 
             // After 4000 ms the wait is cancelled. The await below then throws and the call
-            // returns the write code with no reply bytes.
+            // returns a read error, or the write's own code when the write failed.
             Task timeoutTask = Task.Run(() =>
             {
                 Thread.Sleep(TimeoutMs);
@@ -751,7 +751,7 @@ namespace BleLib
             }
             catch (Exception)
             {
-                return new BleResult.ByteResult(result);
+                return new BleResult.ByteResult(BleResult.Success(result) ? GattReadError : result);
             }
         }
 
@@ -933,7 +933,7 @@ namespace BleLib
             Log.Debug($"BleDevice - ShowProperties; Type: {DeviceType}");
             Log.Debug("BleDevice - ShowProperties; guid: " + GUID);
             Log.Debug("BleDevice - ShowProperties; UUID: " + UniqueDeviceIdentifier);
-            Log.Debug($"BleDevice - ShowProperties; Battery level: {BatteryLevel}%");
+            Log.Debug($"BleDevice - ShowProperties; Battery level: {(BatteryLevel >> BATTERY_LEVEL_CURRENT_SHIFT) & 0xFF}%");
             Log.Debug("BleDevice - ShowProperties; Software version: " + SoftwareVersion);
             Log.Debug("BleDevice - ShowProperties; Firmware version: " + FirmwareVersion);
             Log.Debug("BleDevice - ShowProperties; Hardware version: " + HardwareVersion);
