@@ -39,7 +39,7 @@ namespace BleLib
         /// <summary>
         /// Reports whether all tag-length-value items seen so far are complete. -403 means
         /// complete, -401 means a value is still partial, -402 means a bad length, -404 means an
-        /// I/O error, and -406 means the pending tag has no stored data.
+        /// I/O error, and -406 means the pending tag has no stored entry.
         /// </summary>
         public long IsParseDataCompleteForTLVFormat(byte[] tlvData)
         {
@@ -59,9 +59,9 @@ namespace BleLib
                     result = -401L;
 
                     byte[] previousData = BleUtil.GetValueOrEmptyBuffer(mDictionary, mIncompleteTag);
-                    // A pending tag with an empty stored value is reported as -406, and
-                    // mIncompleteTag stays set.
-                    if (previousData.Length != 0)
+                    // A pending tag stored with no bytes yet is continued; one missing from the
+                    // dictionary is reported as -406, and mIncompleteTag stays set.
+                    if (mDictionary.ContainsKey(mIncompleteTag))
                     {
                         MemoryStream bos = new MemoryStream();
                         bos.Write(previousData, 0, previousData.Length);
@@ -101,10 +101,10 @@ namespace BleLib
             }
             else
             {
-                // Each pass needs more than TLV_MIN_SIZE bytes left, so a trailing tag with one or
-                // two bytes is never read. With 10 bytes the loop runs only while index is 6 or
+                // Each pass needs at least TLV_MIN_SIZE bytes left, so a trailing tag with one or
+                // two bytes is never read. With 10 bytes the loop runs only while index is 7 or
                 // less.
-                while ((index + TLV_MIN_SIZE) < dataLen)
+                while ((index + TLV_MIN_SIZE) <= dataLen)
                 {
                     int tag = (data[index++] & 0xff);
                     int length = (data[index++] & 0xff);

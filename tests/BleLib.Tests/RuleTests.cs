@@ -131,6 +131,8 @@ namespace BleLib.Tests
         [InlineData("C3820003414243", -403, "414243")]
         [InlineData("C1050102|030405", -403, "0102030405")]
         [InlineData("C1050102|03", -401, null)]
+        [InlineData("C10141", -403, "41")]                 // one three-byte item
+        [InlineData("C3820003|414243", -403, "414243")]  // split right after a long-form length
         [InlineData("C100FFFF", -402, null)]
         [InlineData("C385FFFFFFFFFF00", -402, null)]     // more than four length bytes
         [InlineData("C384FFFFFFFF00", -402, null)]       // length beyond int
