@@ -164,7 +164,7 @@ namespace BleLib
         public const int LASSO_LIFESPAN_COMMAND_RESPONSE_INDEX = 0x6;
         public const int LASSO_LIFESPAN_LENGTH = 0x04;  // 4 bytes representing 32-bit number, max size is 2^32 seconds
         public const int LASSO_LIFESPAN_LAST_BYTE_INDEX = 0x03;
-        public const int LASSO_LIFESPAN_COMMAND_LIFESPAN_INDEX = 0x0A;
+        public const int LASSO_LIFESPAN_COMMAND_LIFESPAN_INDEX = 0x08;
         public const byte LASSO_LIFESPAN_BYTE_MASK = 0xff;
 
         // Data confirmation device command indexes
@@ -822,7 +822,7 @@ namespace BleLib
         }
 
         /// <summary>
-        /// Packs the value big-endian into command bytes 10 to 13. Example: 86400 becomes 00 01 51
+        /// Packs the value big-endian into command bytes 8 to 11. Example: 86400 becomes 00 01 51
         /// 80. A negative value is sent as its two's complement bytes.
         /// </summary>
         public async Task<long> SetLassoLifespan(int lassoLifespan)
