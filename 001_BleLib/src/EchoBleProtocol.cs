@@ -939,6 +939,7 @@ namespace BleLib
             catch (Exception ex)
             {
                 Serilog.Log.Error("EchoBleProtocol - AddDecodedData; parser exception: " + ex.Message);
+                error = -404;
             }
 
             if (error != -403)

@@ -70,13 +70,12 @@ namespace BleLib
 
             try
             {
-                // If the parser throws, isParseComplete stays -403, and the code below reads the
-                // parser result as if parsing were complete.
                 isParseComplete = parser.IsParseDataCompleteForTLVFormat(data);
             }
             catch (Exception e)
             {
                 Log.Error("S550BLEProtocol - AddDecodedData; parser exception: " + e.Message);
+                isParseComplete = -404L;
             }
 
             if (isParseComplete != -403L)
