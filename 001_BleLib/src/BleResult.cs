@@ -39,9 +39,6 @@ namespace BleLib
         public const Int64 DataParseException = -404;       // Data Parse Exception
         public const Int64 DataNotTagEvent = -405;          // Data not tag event data
         public const Int64 DataNoPayload = -406;            // Data no payload
-        /// <summary>
-        /// Has no case in ToMessage, so it gets the generic unknown-code text.
-        /// </summary>
         public const Int64 DataNoDataPayload = -407;        // Data no data payload
 
         public const Int64 AutoDiscoveryInProgress = -519;  // Auto Discovery in progress
@@ -95,8 +92,10 @@ namespace BleLib
                 case DataParseException: message = "Data parsing exception"; break;
                 case DataNotTagEvent: message = "Data not tag event data"; break;
                 case DataNoPayload: message = "Data missing info or data payload"; break;
+                case DataNoDataPayload: message = "Data no data payload"; break;
 
                 case BleNotAvailable: message = "BLE not available"; break;
+                case NoBluetooth: message = "Bluetooth not available on this system"; break;
                 case AutoDiscoveryInProgress: message = "Auto Discovery in progress"; break;
                 case DiscoveryException: message = "Device discovery exception"; break;
                 case BleWatcherAborted: message = "BLE watcher aborted scan"; break;
