@@ -582,7 +582,7 @@ namespace BleLib
                 case 0x4F:
                     id = 0x10A;
                     break;
-                case 0x10B:
+                case 0x80:
                     id = 0x10B;
                     break;
                 default:
