@@ -508,8 +508,9 @@ namespace BleLib
 
             // Bytes we expect to recieve: 0 to 4 is not necessary, 5 is status response index, 6-9 will be lifespan bytes
             byte[] lifespanArray = new byte[LASSO_LIFESPAN_LENGTH];
-            // If byteValue is null or shorter than 10 bytes, Array.Copy throws. Nothing is checked
-            // before the copy.
+            // A missing or short reply gives the error status, or -407 when the status is a success.
+            if (lassoLifespanResult.byteValue == null || lassoLifespanResult.byteValue.Length < LASSO_LIFESPAN_COMMAND_RESPONSE_INDEX + LASSO_LIFESPAN_LENGTH)
+                return new BleResult.UlongResult(lassoLifespanResult.IsSuccessful() ? BleResult.DataNoDataPayload : lassoLifespanResult.Result);
             Array.Copy(lassoLifespanResult.byteValue, LASSO_LIFESPAN_COMMAND_RESPONSE_INDEX, lifespanArray, 0, LASSO_LIFESPAN_LENGTH);
 
             ulong lifespan = 0;
