@@ -8,9 +8,8 @@ namespace BleLib
 {
     /// <summary>
     /// Builds the Control/Reader class byte commands sent to the device, answers
-    /// GetProperty/SetProperty requests, and reassembles scan events through a TLV parser. Many
-    /// methods write straight into the shared static command templates and send them. A byte set
-    /// for one call stays in that template and is still there the next time the template is used.
+    /// GetProperty/SetProperty requests, and reassembles scan events through a TLV parser. Methods
+    /// fill and send a copy of the shared static command templates.
     /// </summary>
     public class EchoBleProtocol
     {
@@ -492,9 +491,7 @@ namespace BleLib
 
         public async Task<BleResult.ByteResult> GetDataSource(ICaptureDataSource dataSource)
         {
-            // This is the shared static template, not a copy. Writing the source ID here leaves
-            // that ID in GET_DATA_SOURCE_COMMAND for the next caller.
-            var getDataSourceCommand = GET_DATA_SOURCE_COMMAND;
+            var getDataSourceCommand = (byte[])GET_DATA_SOURCE_COMMAND.Clone();
             getDataSourceCommand[DATA_SOURCE_COMMAND_GET_SYMBOLOGY_INDEX] = (byte)dataSource.ID;
             return await _echoBleDevice.SendDataToDeviceWithResponse(getDataSourceCommand);
         }
@@ -647,9 +644,7 @@ namespace BleLib
         /// </summary>
         public async Task<long> SetTrigger(byte triggerCommand, long handle)
         {
-            // Writes the instruction byte into the shared static SET_TRIGGER_COMMAND. The last
-            // value written stays in that template.
-            var setTriggerCommand = SET_TRIGGER_COMMAND;
+            var setTriggerCommand = (byte[])SET_TRIGGER_COMMAND.Clone();
 
             bool isNfcDevice = false;
 
@@ -765,11 +760,11 @@ namespace BleLib
 
         /// <summary>
         /// Needs at least 4 input bytes: mask, common, NFC and barcode. They are copied to command
-        /// bytes 7 to 10 of the shared template.
+        /// bytes 7 to 10 of a copy of the template.
         /// </summary>
         public async Task<long> SetThemeSelection(byte[] themeSelectionArray)
         {
-            var setThemeSelectionCommand = SET_THEME_SELECTION_COMMAND;
+            var setThemeSelectionCommand = (byte[])SET_THEME_SELECTION_COMMAND.Clone();
 
             setThemeSelectionCommand[THEME_SELECTION_COMMAND_MASK_INDEX] = themeSelectionArray[THEME_SELECTION_ARRAY_MASK_INDEX];
             setThemeSelectionCommand[THEME_SELECTION_COMMAND_COMMON_INDEX] = themeSelectionArray[THEME_SELECTION_ARRAY_COMMON_INDEX];
@@ -785,7 +780,7 @@ namespace BleLib
         /// </summary>
         public async Task<long> SetDataSource(ICaptureDataSource dataSource)
         {
-            var setDataSourceCommand = SET_DATA_SOURCE_COMMAND;
+            var setDataSourceCommand = (byte[])SET_DATA_SOURCE_COMMAND.Clone();
             setDataSourceCommand[DATA_SOURCE_COMMAND_SET_STATUS_INDEX] = (byte)dataSource.Status;
             setDataSourceCommand[DATA_SOURCE_COMMAND_SET_SYMBOLOGY_INDEX] = (byte)dataSource.ID;
             BleResult.ByteResult result = await _echoBleDevice.SendDataToDeviceWithResponse(setDataSourceCommand);
@@ -794,7 +789,7 @@ namespace BleLib
 
         public async Task<long> SetLassoStatus(byte lassoStatus)
         {
-            var setLassoStatusCommand = SET_LASSO_STATUS_COMMAND;
+            var setLassoStatusCommand = (byte[])SET_LASSO_STATUS_COMMAND.Clone();
             setLassoStatusCommand[LASSO_STATUS_COMMAND_STATUS_INDEX] = lassoStatus;
             BleResult.ByteResult result = await _echoBleDevice.SendDataToDeviceWithResponse(setLassoStatusCommand);
             return result.Result;
@@ -808,7 +803,7 @@ namespace BleLib
         {
             if (lassoId.Length != LASSO_ID_PAYLOAD_LENGTH)
                 return -85;
-            byte[] setLassoIdCommand = SET_LASSO_ID_COMMAND;
+            byte[] setLassoIdCommand = (byte[])SET_LASSO_ID_COMMAND.Clone();
             Array.Copy(lassoId, INITIAL_INDEX, setLassoIdCommand, LASSO_ID_COMMAND_PAYLOAD_INDEX, LASSO_ID_PAYLOAD_LENGTH);
 
             int unixEpochTime = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();  // seconds from 1/1/70
@@ -828,7 +823,7 @@ namespace BleLib
         /// </summary>
         public async Task<long> SetLassoLifespan(int lassoLifespan)
         {
-            byte[] setLassoLifespanCommand = SET_LASSO_LIFESPAN_COMMAND;
+            byte[] setLassoLifespanCommand = (byte[])SET_LASSO_LIFESPAN_COMMAND.Clone();
 
             byte[] lassoLifespanArray = new byte[LASSO_LIFESPAN_LENGTH];
             for (int i = 0; i < LASSO_LIFESPAN_LENGTH; i++)
@@ -871,7 +866,7 @@ namespace BleLib
                 ledValue = 0x03;
             }
 
-            byte[] setDataConfirmationLedCommand = SET_DATA_CONFIRMATION_DEVICE_LED_COMMAND;
+            byte[] setDataConfirmationLedCommand = (byte[])SET_DATA_CONFIRMATION_DEVICE_LED_COMMAND.Clone();
             setDataConfirmationLedCommand[DATA_CONFIRMATION_DEVICE_COMMAND_LED_INDEX] = ledValue;
             BleResult.ByteResult resultDataConfirmationLed = await _echoBleDevice.SendDataToDeviceWithResponse(setDataConfirmationLedCommand);
             // The beep command is sent only after the LED command succeeds. If the LED command
@@ -887,7 +882,7 @@ namespace BleLib
                 {
                     beepValue = 0x0D;
                 }
-                byte[] setDataConfirmationBeepCommand = SET_DATA_CONFIRMATION_DEVICE_BEEP_COMMAND;
+                byte[] setDataConfirmationBeepCommand = (byte[])SET_DATA_CONFIRMATION_DEVICE_BEEP_COMMAND.Clone();
                 setDataConfirmationBeepCommand[DATA_CONFIRMATION_DEVICE_COMMAND_BEEP_INDEX] = beepValue;
                 BleResult.ByteResult resultDataConfirmationBeep = await _echoBleDevice.SendDataToDeviceWithResponse(setDataConfirmationBeepCommand);
                 return resultDataConfirmationBeep.Result;
