@@ -77,14 +77,17 @@ namespace BleLib
 
                         // Once the joined bytes reach the declared size, the pending tag is
                         // cleared so the next call parses tags again. Any bytes past the declared
-                        // size stay joined to this value.
+                        // size are parsed as the next items.
                         if ((value.Length) >= mTotalTagDataSize)
                         {
                             // Let build know the data has all arrived.
                             result = -403L;
+                            byte[] rest = BleUtil.CopyOfRange(value, mTotalTagDataSize, value.Length);
+                            mDictionary[mIncompleteTag] = BleUtil.CopyOfRange(value, 0, mTotalTagDataSize);
 
                             // Get new tag in case messages are bundled or spanned multiple messages.
                             mIncompleteTag = null;
+                            result = IsParseDataCompleteForTLVFormat(rest);
                         }
                     }
                     else

@@ -172,6 +172,7 @@ namespace BleLib.Tests
         [Theory]
         [InlineData(Head + Url, "-403", "https://www.prospectpark.org")]
         [InlineData(Head + "6874747073|3A2F2F7777772E70726F73706563747061726B2E6F7267", "-401 -403", "https://www.prospectpark.org")]
+        [InlineData("C05B002DB0C104A0030101C20704|6CDEAA105780C31C" + Url, "-401 -403", "https://www.prospectpark.org")]
         [InlineData("C05B002DFFC104A0030101C207046CDEAA105780C31C" + Url, "-405", null)]
         [InlineData(Head, "-406", null)]
         [InlineData("", "-402", null)]
