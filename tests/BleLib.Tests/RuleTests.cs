@@ -90,6 +90,20 @@ namespace BleLib.Tests
             }
         }
 
+        // SetLassoLifespan, which no property reaches: the lifespan follows the lasso status byte.
+        [Fact]
+        public async Task LassoLifespanFollowsTheStatusByte()
+        {
+            var battery = new JObject { ["characteristic"] = "2A19", ["value"] = "01" };
+            World.Write(w => ((JArray)w["devices"][0]["commands"]).Add(new JObject { ["write"] = "0058000782024C0100015180", ["respond"] = "00", ["notify"] = new JArray(battery) }));
+            await using var s = await StartAsync();
+            var device = await s.OpenManagerAsync("lasso", World.EchoId);
+            await s.Host.OpenAsync(Guid(device), "lasso");
+            int n = s.Mark;
+            await new EchoBleProtocol(s.Manager.ConnectedDeviceList.Single()).SetLassoLifespan(86400);
+            await s.WaitAsync(m => Event(Handle(device), 4)(m) && (long)EventValue(m) == 0x64000100, n, 6);
+        }
+
         // Refused before anything is written: an unknown trigger, a power-off mask bit other than 0x02/0x04.
         [Theory]
         [InlineData(ID.Trigger, TYPE.BYTE, "9")]
@@ -131,6 +145,8 @@ namespace BleLib.Tests
         [InlineData("C3820003414243", -403, "414243")]
         [InlineData("C1050102|030405", -403, "0102030405")]
         [InlineData("C1050102|03", -401, null)]
+        [InlineData("C10141", -403, "41")]                 // one three-byte item
+        [InlineData("C3820003|414243", -403, "414243")]  // split right after a long-form length
         [InlineData("C100FFFF", -402, null)]
         [InlineData("C385FFFFFFFFFF00", -402, null)]     // more than four length bytes
         [InlineData("C384FFFFFFFF00", -402, null)]       // length beyond int
@@ -156,6 +172,7 @@ namespace BleLib.Tests
         [Theory]
         [InlineData(Head + Url, "-403", "https://www.prospectpark.org")]
         [InlineData(Head + "6874747073|3A2F2F7777772E70726F73706563747061726B2E6F7267", "-401 -403", "https://www.prospectpark.org")]
+        [InlineData("C05B002DB0C104A0030101C20704|6CDEAA105780C31C" + Url, "-401 -403", "https://www.prospectpark.org")]
         [InlineData("C05B002DFFC104A0030101C207046CDEAA105780C31C" + Url, "-405", null)]
         [InlineData(Head, "-406", null)]
         [InlineData("", "-402", null)]
