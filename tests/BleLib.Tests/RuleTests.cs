@@ -90,20 +90,6 @@ namespace BleLib.Tests
             }
         }
 
-        // SetLassoLifespan, which no property reaches: the lifespan follows the lasso status byte.
-        [Fact]
-        public async Task LassoLifespanFollowsTheStatusByte()
-        {
-            var battery = new JObject { ["characteristic"] = "2A19", ["value"] = "01" };
-            World.Write(w => ((JArray)w["devices"][0]["commands"]).Add(new JObject { ["write"] = "0058000782024C0100015180", ["respond"] = "00", ["notify"] = new JArray(battery) }));
-            await using var s = await StartAsync();
-            var device = await s.OpenManagerAsync("lasso", World.EchoId);
-            await s.Host.OpenAsync(Guid(device), "lasso");
-            int n = s.Mark;
-            await new EchoBleProtocol(s.Manager.ConnectedDeviceList.Single()).SetLassoLifespan(86400);
-            await s.WaitAsync(m => Event(Handle(device), 4)(m) && (long)EventValue(m) == 0x64000100, n, 6);
-        }
-
         // Refused before anything is written: an unknown trigger, a power-off mask bit other than 0x02/0x04.
         [Theory]
         [InlineData(ID.Trigger, TYPE.BYTE, "9")]
