@@ -90,13 +90,17 @@ namespace BleLib
 
         private int EXECUTE_TASK_COMPLETION_TIMEOUT = 5000; // 5 seconds
 
-        public async Task CancelDiscoveryAsync()
+        /// <summary>
+        /// Returns true only for the call that cancelled the run.
+        /// </summary>
+        public async Task<bool> CancelDiscoveryAsync()
         {
             Log.Debug("AutoDiscoverCommand - CancelDiscoveryAsync");
+            bool cancelled = false;
             if (_cancelSemaphore == null)
             {
                 Log.Error("AutoDiscoverCommand - CancelDiscoveryAsync; ERROR: _cancelSemaphore is null");
-                return;
+                return cancelled;
             }
             // Serialises cancellation: a device match and a watcher error can both call this at
             // the same time, and without the semaphore the handlers could be detached twice and
@@ -109,6 +113,7 @@ namespace BleLib
                     if (!_cancelTokenSource.IsCancellationRequested)
                     {
                         _cancelTokenSource.Cancel();
+                        cancelled = true;
                     }
                     else
                     {
@@ -146,6 +151,7 @@ namespace BleLib
             {
                 _cancelSemaphore.Release();
             }
+            return cancelled;
         }
 
         override public async Task<long> Execute()
@@ -231,10 +237,11 @@ namespace BleLib
             {
                 // Cancel and await before connecting, so the connect does not run while the
                 // watcher is still scanning. The semaphore makes a second matching device wait,
-                // and by then the token source is already cancelled.
-                await CancelDiscoveryAsync();
-
-                _commandHandler.ConnectDevice(device);
+                // and by then the token source is already cancelled, so it is not connected.
+                if (await CancelDiscoveryAsync())
+                {
+                    _commandHandler.ConnectDevice(device);
+                }
             }
         }
 

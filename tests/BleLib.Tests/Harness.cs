@@ -38,10 +38,6 @@ namespace BleLib.Tests
             BleDiscovery.DISCOVERY_INTERVAL = 200;
             // Favourites of earlier runs (the cache path is relative off Windows).
             System.IO.File.Delete(Path.GetFullPath("C:\\ProgramData\\Socket Mobile\\Capture\\blelib.db"));
-            // The first lookup of an app without favourites takes most of a second (its first
-            // exception); during a first discovery that long, every repeated scan response of the
-            // device would connect it once more.
-            new FavoritesService().GetFavoritesForAppId("warm-up").Wait();
         }
 
         /// <summary>

@@ -17,8 +17,7 @@ namespace BleLib.Tests
     public class DiscoveryRuleTests
     {
         // AutoDiscoverCommand.OnDeviceDiscoveredAsync: "*" takes any device, else its id must be listed.
-        // The Nature alone: two devices connecting at once can drop one from the unguarded
-        // BleManager.ConnectedDeviceList, leaving it connected for later tests.
+        // The Nature alone, so that "*" connects it and not the Echo.
         [Theory]
         [InlineData("*", true)]
         [InlineData("1234;nature", true)]
@@ -30,6 +29,16 @@ namespace BleLib.Tests
             int n = s.Mark;
             await s.OpenManagerAsync("favorites", favorites.Replace("nature", World.NatureId), waitArrival: false);
             Assert.Equal(connects, !await s.NoneAsync(m => Arrival(m, "Nature 7788"), n, 2));
+        }
+
+        // Both devices match "*" and are reported in the same run: only the first one is connected.
+        [Fact]
+        public async Task ARunConnectsOnlyTheFirstMatchingDevice()
+        {
+            await using var s = await StartAsync();
+            int n = s.Mark;
+            string name = Name(await s.OpenManagerAsync("first", "*"));
+            Assert.True(await s.NoneAsync(m => Arrival(m) && Name(m) != "BleDeviceManager" && Name(m) != name, n, 2));
         }
 
         // Manual discovery only while favourites are just the empty one, and at most two scans waiting.
