@@ -53,43 +53,51 @@ namespace BleLib
                     {
                         Task commandTask;
 
-                        // Check if there are existing tasks for this command ID
-                        if (runningDiscoverCommands.TryGetValue(commandId, out List<Task> existingTasks) && existingTasks.Count > 0)
+                        // The lists are changed here, by the continuations below and by
+                        // DeInitAsync, so every touch holds the same lock.
+                        lock (_runningDiscoverCommandsLock)
                         {
-                            Log.Debug("CommandQueue - OnStart; Waiting for previous command of ID " + commandId + " to complete...");
-                            // Wait for the last task with the same command ID to complete, then run the new command
-                            commandTask = existingTasks.Last().ContinueWith(async t =>
+                            // Check if there are existing tasks for this command ID
+                            if (runningDiscoverCommands.TryGetValue(commandId, out List<Task> existingTasks) && existingTasks.Count > 0)
                             {
-                                Log.Debug("CommandQueue - OnStart; Executing command of ID " + commandId + " after previous tasks are completed.");
-                                await cmd.Execute();
-                            }).Unwrap();
-                        }
-                        else
-                        {
-                            // If no previous command with the same ID is running, start the new command immediately
-                            commandTask = Task.Run(async () =>
+                                Log.Debug("CommandQueue - OnStart; Waiting for previous command of ID " + commandId + " to complete...");
+                                // Wait for the last task with the same command ID to complete, then run the new command
+                                commandTask = existingTasks.Last().ContinueWith(async t =>
+                                {
+                                    Log.Debug("CommandQueue - OnStart; Executing command of ID " + commandId + " after previous tasks are completed.");
+                                    await cmd.Execute();
+                                }).Unwrap();
+                            }
+                            else
                             {
-                                Log.Debug("CommandQueue - OnStart; Executing command of ID " + commandId + " immediately.");
-                                await cmd.Execute();
+                                // If no previous command with the same ID is running, start the new command immediately
+                                commandTask = Task.Run(async () =>
+                                {
+                                    Log.Debug("CommandQueue - OnStart; Executing command of ID " + commandId + " immediately.");
+                                    await cmd.Execute();
+                                });
+                            }
+
+                            // Add the new task to the dictionary
+                            runningDiscoverCommands.AddOrUpdate(commandId, new List<Task> { commandTask }, (key, existingList) =>
+                            {
+                                existingList.Add(commandTask);
+                                return existingList;
                             });
                         }
-
-                        // Add the new task to the dictionary
-                        runningDiscoverCommands.AddOrUpdate(commandId, new List<Task> { commandTask }, (key, existingList) =>
-                        {
-                            existingList.Add(commandTask);
-                            return existingList;
-                        });
 
                         // Remove completed tasks when they finish to avoid memory leak
                         commandTask.ContinueWith(t =>
                         {
                             // Remove the task from the list once it's completed
-                            if (runningDiscoverCommands.TryGetValue(commandId, out var taskList))
+                            lock (_runningDiscoverCommandsLock)
                             {
-                                // The list shrinks as tasks finish. IsManualDiscoverCommandWaiting
-                                // therefore counts only scans that are running or waiting.
-                                taskList.Remove(commandTask);
+                                if (runningDiscoverCommands != null && runningDiscoverCommands.TryGetValue(commandId, out var taskList))
+                                {
+                                    // The list shrinks as tasks finish. IsManualDiscoverCommandWaiting
+                                    // therefore counts only scans that are running or waiting.
+                                    taskList.Remove(commandTask);
+                                }
                             }
 
                             // Optionally, handle tasks that faulted or were canceled
@@ -171,16 +179,24 @@ namespace BleLib
                 _blockingCollectionCommandQueue = null;
             }
 
-            foreach (var kvp in runningDiscoverCommands)
+            Task runningTasks;
+            lock (_runningDiscoverCommandsLock)
             {
-                // Finished tasks are pruned so that WhenAll waits only on scans still in flight;
-                // an empty set completes at once.
-                kvp.Value.RemoveAll(task => task.IsCompleted || task.IsFaulted || task.IsCanceled);
+                foreach (var kvp in runningDiscoverCommands)
+                {
+                    // Finished tasks are pruned so that WhenAll waits only on scans still in flight;
+                    // an empty set completes at once.
+                    kvp.Value.RemoveAll(task => task.IsCompleted || task.IsFaulted || task.IsCanceled);
+                }
+                runningTasks = Task.WhenAll(runningDiscoverCommands.SelectMany(kvp => kvp.Value));
             }
             // Wait until all running tasks are completed (like a dispose function)
-            await Task.WhenAll(runningDiscoverCommands.SelectMany(kvp => kvp.Value)).ConfigureAwait(false);
-            runningDiscoverCommands.Clear();
-            runningDiscoverCommands = null;
+            await runningTasks.ConfigureAwait(false);
+            lock (_runningDiscoverCommandsLock)
+            {
+                runningDiscoverCommands.Clear();
+                runningDiscoverCommands = null;
+            }
 
             _cts.Dispose();
             _cts = null;
@@ -230,13 +246,16 @@ namespace BleLib
 
         public bool IsManualDiscoverCommandWaiting()
         {
-            bool found = runningDiscoverCommands.TryGetValue(Command.ManualDiscoverCommand, out var listOfTasks);
-            if (found)
+            lock (_runningDiscoverCommandsLock)
             {
-                return listOfTasks.Count >= MAX_MANUAL_DISCOVERIES_IN_PROGRESS;
+                bool found = runningDiscoverCommands.TryGetValue(Command.ManualDiscoverCommand, out var listOfTasks);
+                if (found)
+                {
+                    return listOfTasks.Count >= MAX_MANUAL_DISCOVERIES_IN_PROGRESS;
+                }
+                else
+                    return false;
             }
-            else
-                return false;
         }
 
         const int MAX_MANUAL_DISCOVERIES_IN_PROGRESS = 2;
@@ -247,6 +266,7 @@ namespace BleLib
 
         private BlockingCollection<Command> _blockingCollectionCommandQueue = new BlockingCollection<Command>();
         internal ConcurrentDictionary<string, List<Task>> runningDiscoverCommands = new ConcurrentDictionary<string, List<Task>>();
+        private readonly object _runningDiscoverCommandsLock = new object();
         private CancellationTokenSource _cts = new CancellationTokenSource();
     };
 }
