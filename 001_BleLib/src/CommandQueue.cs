@@ -110,8 +110,9 @@ namespace BleLib
                     else
                     {
                         // Non-discover commands are not tracked, so DeInitAsync does not wait for
-                        // them to finish.
-                        Task.Run(async () => await cmd.Execute());
+                        // them to finish; a fault is logged as for discover commands.
+                        Task.Run(async () => await cmd.Execute()).ContinueWith(t =>
+                            Log.Error($"CommandQueue - OnStart; Command {commandId} failed with error: {t.Exception}"), TaskContinuationOptions.OnlyOnFaulted);
                     }
 
                     Log.Debug("CommandQueue - OnStart; DONE ---------------------------------- command: " + cmd.ID);
