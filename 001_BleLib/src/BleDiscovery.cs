@@ -60,6 +60,9 @@ namespace BleLib {
 		{
 			Log.Debug("BleDiscovery - DeInit");
 
+			// Stopped first, so no watcher is dropped while still scanning.
+			StopBleDiscovery();
+
 			// Iterates a copy because RemoveAllBleAdvertisementWatcher removes from the list being
 			// enumerated.
 			foreach (var watcher in _bleAdvertisementWatcherList.ToList())
