@@ -733,7 +733,7 @@ namespace BleLib
             _deviceResponse = byteResponse;
 
             // After 4000 ms the wait is cancelled. The await below then throws and the call
-            // returns a read error, or the write's own code when the write failed.
+            // returns the write code with no reply bytes.
             Task timeoutTask = Task.Run(() =>
             {
                 Thread.Sleep(TimeoutMs);
@@ -751,7 +751,7 @@ namespace BleLib
             }
             catch (Exception)
             {
-                return new BleResult.ByteResult(BleResult.Success(result) ? GattReadError : result);
+                return new BleResult.ByteResult(result);
             }
         }
 

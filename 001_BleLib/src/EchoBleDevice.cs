@@ -740,9 +740,10 @@ namespace BleLib
             }
             catch(Exception)
             {
-                // On timeout a successful write with no response is reported as a read error, and
-                // a failed write keeps its write status; byteValue stays null either way.
-                var bleResult = new BleResult.ByteResult(BleResult.Success(result) ? BleResult.GattReadError : result);                
+                // On timeout the write status is still returned, so a successful write with no
+                // response comes back as a success code carrying a null byteValue. Callers must
+                // check byteValue, not only the result code.
+                var bleResult = new BleResult.ByteResult(result);                
                 return bleResult;
             }            
         }

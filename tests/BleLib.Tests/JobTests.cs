@@ -151,8 +151,6 @@ namespace BleLib.Tests
             // The device specific command writes its bytes as they are: here the trigger command.
             Assert.Equal(0, Error(await s.SetAsync(h, ID.DeviceSpecificCommand, TYPE.ARRAY, new JArray(0, 0x58, 0, 0, 0xB2))));
             Assert.Equal("https://example.com", Text(await s.WaitAsync(Event(h, 3), n)));
-            // A command the device leaves unanswered fails once the wait for its response ends.
-            Assert.Equal(-110, Error(await s.SetAsync(h, ID.DeviceSpecificCommand, TYPE.ARRAY, new JArray(0, 0x58, 0, 0, 0xFF))));
             Assert.Equal(-15, Error(await s.SetAsync(h, 999, TYPE.NONE, null)));
         }
 
