@@ -11,7 +11,7 @@ mkfifo "$run/console"
 dotnet "$top/stubs/CaptureService/bin/Debug/net10.0/CaptureService.dll" < "$run/console" &
 exec 3> "$run/console"
 sleep 2
-mono-service --no-daemon -l:"$run/service.lock" -d:"$top/002_BleService/bin/Debug/net48" BleService.exe > "$run/service.log" 2>&1 &
+mono-service --no-daemon -l:"$run/service.lock" -d:"$top/BleService/bin/Debug/net48" BleService.exe > "$run/service.log" 2>&1 &
 service=$!
 echo "service log: $run/service.log"
 while read -r line && [ "$line" != quit ]; do echo "$line" >&3; done
