@@ -85,7 +85,7 @@ namespace BleLib
 		public static string SERIAL_NUMBER_CHARACTERISTIC = "2A25";
 		public static string FIRMWARE_REVISION_STRING_CHARACTERISTIC = "2A26";
 		public static string HARDWARE_REVISION_CHARACTERISTIC = "2A27";
-		public static string FIRMWARE_CHARACTERISTIC = "2A28";
+		public static string SOFTWARE_REVISION_STRING_CHARACTERISTIC = "2A28";
 		public static string MANUFACTURE_NAME_STRING_CHARACTERISTIC = "2A29";
 		public static string PnP_ID_CHARACTERISTIC = "2A50";
 

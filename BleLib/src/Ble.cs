@@ -61,7 +61,7 @@ namespace BleLib
                 Log.Error("Ble - RegisterForNotificationsAsync; Exception registering for Indications: " + e.Message);
                 // -109 is shared with the service and characteristic enumeration failures below,
                 // so the code alone does not show which step threw.
-                return -109L;
+                return BleResult.GattException;
             }
         }
 
@@ -92,7 +92,7 @@ namespace BleLib
             catch (Exception e)
             {
                 Log.Error("Ble - WriteCharacDataAsBytesAsync; Exception writing characteristic value: " + e.Message);
-                writeResult = -111L;
+                writeResult = BleResult.GattWriteError;
             }
 
             return writeResult;
@@ -118,7 +118,7 @@ namespace BleLib
                 } else {
                     // Reached only if a successful read left no array, and that case is reported
                     // with the same -110 used for read exceptions.
-                    s.Result = -110L;
+                    s.Result = BleResult.GattReadError;
                     Log.Error($"Ble - GetCharacDataAsBytesAsync; error: read success, no data");
                 }
             }
@@ -158,7 +158,7 @@ namespace BleLib
             catch (Exception e)
             {
                 Log.Error("Ble - GetCharacDataAsBytesAsync; Exception reading characteristic value: " + e.Message);
-                b.Result = -110L;
+                b.Result = BleResult.GattReadError;
             }
 
             return b;
@@ -253,7 +253,7 @@ namespace BleLib
             {
                 // Note that if this fails, the solution is to re-pair the devices.
                 Log.Error("Ble - GetGattServicesAsync; Exception getting Gatt services: " + e.Message);
-                ret.Result = -109L;
+                ret.Result = BleResult.GattException;
             }
 
             return ret;
@@ -279,7 +279,7 @@ namespace BleLib
 
             } catch (Exception e) {
                 Log.Error("Ble - GetCharacteristicAsync; Exception getting Gatt characteristic: " + e.Message);
-                ret.Result = -109L;
+                ret.Result = BleResult.GattException;
             }
 
             return ret;
@@ -300,19 +300,19 @@ namespace BleLib
                     break;
 
                 case GattCommunicationStatus.Unreachable:
-                    ret = -106L;
+                    ret = BleResult.GattUnreachable;
                     break;
                 
                 case GattCommunicationStatus.ProtocolError:
-                    ret = -104L;
+                    ret = BleResult.GattProtocolError;
                     break;
                 
                 case GattCommunicationStatus.AccessDenied:
-                    ret = -105L;
+                    ret = BleResult.GattAccessDenied;
                     break;
                 
                 default:
-                    ret = -104L;
+                    ret = BleResult.GattProtocolError;
                     break;
             }
 
@@ -387,14 +387,14 @@ namespace BleLib
         /// A null or empty uuid gives Guid.Empty rather than an exception. A malformed value makes
         /// the Guid constructor throw FormatException.
         /// </summary>
-        public static Guid FormatGattUuidToGuid(string uuid, bool lowercase = false)
+        public static Guid FormatGattUuidToGuid(string uuid, bool isFullUuid = false)
         {
             if (string.IsNullOrEmpty(uuid)) return Guid.Empty;
             
-            if (lowercase == false)
+            if (isFullUuid == false)
             {
                 // A short UUID is inserted into the base format string to make a full 128-bit
-                // UUID. Pass lowercase when the string is already a complete Guid, so it is not
+                // UUID. Pass isFullUuid when the string is already a complete Guid, so it is not
                 // wrapped a second time.
                 var full = string.Format(BleConstants.BLUETOOTH_BASE_FORMAT, uuid);
                 return new Guid(full);

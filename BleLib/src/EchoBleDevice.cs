@@ -183,7 +183,7 @@ namespace BleLib
                 // have been set by ConnectAsync first.
                 if (GattSession == null)
                 {
-                    return -103L;
+                    return BleResult.NoGattSession;
                 }
 
                 // Maintain connection to the device always. This is necessary to have uninterrupted communication between host and device.
@@ -220,7 +220,7 @@ namespace BleLib
             catch (Exception e)
             {
                 Log.Error($"EchoBleDevice - {nameof(CreateGattSessionAsync)}; Exception: {e.Message}");
-                return -109L;
+                return BleResult.GattException;
             }
 
             return BleResult.BLE_RESULT_SUCCESS;
@@ -239,7 +239,7 @@ namespace BleLib
             {
                 BluetoothLEDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(this.BluetoothAddress);
                 if (BluetoothLEDevice == null)
-                    return -202L;
+                    return BleResult.NoBleDevice;
 
                 Log.Debug($"EchoBleDevice - {nameof(ConnectAsync)}; got device {BluetoothLEDevice.Name}");
 
@@ -253,7 +253,7 @@ namespace BleLib
             catch (Exception e)
             {
                 Log.Error($"EchoBleDevice - {nameof(ConnectAsync)}; Exception: {e.Message}");
-                return -109L;                
+                return BleResult.GattException;                
             }
 
             return BleResult.BLE_RESULT_SUCCESS;
@@ -293,7 +293,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(RegisterDataNotificationsAsync)}");
 
             // get services
-            var service = GattServices.SingleOrDefault(s => s.Uuid == Ble.FormatGattUuidToGuid(ECHO_DEVICE_SERVICE_UUID, lowercase: true));
+            var service = GattServices.SingleOrDefault(s => s.Uuid == Ble.FormatGattUuidToGuid(ECHO_DEVICE_SERVICE_UUID, isFullUuid: true));
             if (service == null)
             {
                 Log.Error($"EchoBleDevice - {nameof(RegisterDataNotificationsAsync)}; Error: {ECHO_DEVICE_SERVICE_UUID} not found in {nameof(GattServices)}");
@@ -311,14 +311,14 @@ namespace BleLib
             var characteristicsList = characteristicsResult.GattCharacteristicsResult.Characteristics;
 
             // Sanity check - if null we have something wrong
-            DirectEventCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_EVENT_CHARACTERISTIC, lowercase: true));
+            DirectEventCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_EVENT_CHARACTERISTIC, isFullUuid: true));
             if (DirectEventCharacteristic == null) 
             {
                 Log.Error($"EchoBleDevice - {nameof(RegisterDataNotificationsAsync)}; Error: {OPEN_SERVICE_DIRECT_EVENT_CHARACTERISTIC} not found");
                 return BleResult.BLE_RESULT_NO_CHARACTERISTIC;
             }
 
-            DirectResponseCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_RESPONSE_CHARACTERISTIC, lowercase: true));
+            DirectResponseCharacteristic = characteristicsList.SingleOrDefault(c => c.Uuid == Ble.FormatGattUuidToGuid(OPEN_SERVICE_DIRECT_RESPONSE_CHARACTERISTIC, isFullUuid: true));
             if (DirectResponseCharacteristic == null)
             {
                 Log.Error($"EchoBleDevice - {nameof(RegisterDataNotificationsAsync)}; Error: {OPEN_SERVICE_DIRECT_RESPONSE_CHARACTERISTIC} not found");
@@ -594,8 +594,8 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - {nameof(GetBatteryLevelAsync)}");
             // These lookups use Single, so a missing device information or battery service throws
             // instead of returning a result code.
-            var service = GattServices.Single(s => s.Uuid == Ble.FormatGattUuidToGuid(BATTERY_LEVEL_SERVICE_UUID, lowercase: false));
-            var byteResult = await Ble.GetCharacteristicBytes(service, Ble.FormatGattUuidToGuid(BATTERY_LEVEL_CHARACTERISTIC, lowercase: false));
+            var service = GattServices.Single(s => s.Uuid == Ble.FormatGattUuidToGuid(BATTERY_LEVEL_SERVICE_UUID, isFullUuid: false));
+            var byteResult = await Ble.GetCharacteristicBytes(service, Ble.FormatGattUuidToGuid(BATTERY_LEVEL_CHARACTERISTIC, isFullUuid: false));
             var ulongResult = new BleResult.UlongResult(byteResult.Result);
             if(byteResult.IsSuccessful())
             {
@@ -610,31 +610,29 @@ namespace BleLib
         public async Task<BleResult.StringResult> GetFirmwareVersionAsync()
         {
             Log.Debug($"EchoBleDevice - {nameof(GetFirmwareVersionAsync)}");
-            var service = GattServices.Single(s => s.Uuid == Ble.FormatGattUuidToGuid(DEVICE_INFORMATION_SERVICE_UUID, lowercase: false));
-            return await Ble.GetCharacteristicString(service, Ble.FormatGattUuidToGuid(FIRMWARE_REVISION_STRING_CHARACTERISTIC, lowercase: false));            
+            var service = GattServices.Single(s => s.Uuid == Ble.FormatGattUuidToGuid(DEVICE_INFORMATION_SERVICE_UUID, isFullUuid: false));
+            return await Ble.GetCharacteristicString(service, Ble.FormatGattUuidToGuid(FIRMWARE_REVISION_STRING_CHARACTERISTIC, isFullUuid: false));            
         }        
 
         public async Task<BleResult.StringResult> GetSoftwareVersionAsync()
         {
             Log.Debug($"EchoBleDevice - {nameof(GetSoftwareVersionAsync)}");
-            var service = GattServices.Single(s => s.Uuid == Ble.FormatGattUuidToGuid(DEVICE_INFORMATION_SERVICE_UUID, lowercase: false));
-            // The software version is read from the characteristic named FIRMWARE_CHARACTERISTIC,
-            // which differs from the firmware revision string read above.
-            return await Ble.GetCharacteristicString(service, Ble.FormatGattUuidToGuid(FIRMWARE_CHARACTERISTIC, lowercase: false));
+            var service = GattServices.Single(s => s.Uuid == Ble.FormatGattUuidToGuid(DEVICE_INFORMATION_SERVICE_UUID, isFullUuid: false));
+            return await Ble.GetCharacteristicString(service, Ble.FormatGattUuidToGuid(SOFTWARE_REVISION_STRING_CHARACTERISTIC, isFullUuid: false));
         }
 
         public async Task<BleResult.StringResult> GetHardwareVersionAsync()
         {
             Log.Debug($"EchoBleDevice - {nameof(GetHardwareVersionAsync)}");
-            var service = GattServices.Single(s => s.Uuid == Ble.FormatGattUuidToGuid(DEVICE_INFORMATION_SERVICE_UUID, lowercase: false));
-            return await Ble.GetCharacteristicString(service, Ble.FormatGattUuidToGuid(HARDWARE_REVISION_CHARACTERISTIC, lowercase: false));
+            var service = GattServices.Single(s => s.Uuid == Ble.FormatGattUuidToGuid(DEVICE_INFORMATION_SERVICE_UUID, isFullUuid: false));
+            return await Ble.GetCharacteristicString(service, Ble.FormatGattUuidToGuid(HARDWARE_REVISION_CHARACTERISTIC, isFullUuid: false));
         }
 
         public async Task<BleResult.UshortResult> GetPnpIdAsync()
         {
             Log.Debug($"EchoBleDevice - {nameof(GetPnpIdAsync)}");
-            var service = GattServices.Single(s => s.Uuid == Ble.FormatGattUuidToGuid(DEVICE_INFORMATION_SERVICE_UUID, lowercase: false));
-            var byteResult = await Ble.GetCharacteristicBytes(service, Ble.FormatGattUuidToGuid(PnP_ID_CHARACTERISTIC, lowercase: false));
+            var service = GattServices.Single(s => s.Uuid == Ble.FormatGattUuidToGuid(DEVICE_INFORMATION_SERVICE_UUID, isFullUuid: false));
+            var byteResult = await Ble.GetCharacteristicBytes(service, Ble.FormatGattUuidToGuid(PnP_ID_CHARACTERISTIC, isFullUuid: false));
             var ushortResult = new BleResult.UshortResult(byteResult.Result);
             if (byteResult.IsSuccessful())
             {
@@ -696,7 +694,7 @@ namespace BleLib
         public async Task<BleResult.ByteResult> SendDataToDeviceWithResponse(byte[] bytes)
         {
             // Execute the command
-            var service = GattServices.SingleOrDefault(s => s.Uuid == Ble.FormatGattUuidToGuid(ECHO_DEVICE_SERVICE_UUID, lowercase: true));
+            var service = GattServices.SingleOrDefault(s => s.Uuid == Ble.FormatGattUuidToGuid(ECHO_DEVICE_SERVICE_UUID, isFullUuid: true));
             if (service == null)
             {
                 Log.Error($"EchoBleDevice- SendDataToDevice; Error: {ECHO_DEVICE_SERVICE_UUID} not found in {nameof(GattServices)}");
@@ -759,7 +757,7 @@ namespace BleLib
             {
                 // Single throws when the characteristic is absent, and the catch maps that to the
                 // write failure code.
-                var charac = characs.Characteristics.Single(c => c.Uuid == Ble.FormatGattUuidToGuid(characteristic, lowercase: true));
+                var charac = characs.Characteristics.Single(c => c.Uuid == Ble.FormatGattUuidToGuid(characteristic, isFullUuid: true));
                 var writer = new DataWriter();                
 
                 // Send the command
