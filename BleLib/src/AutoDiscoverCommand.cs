@@ -22,7 +22,7 @@ namespace BleLib
         private TaskCompletionSource<bool> _executeCompletionSource;
         private SemaphoreSlim _cancelSemaphore;
         private const int INITIAL_THREADS_COUNT = 1;
-        private const int MAX_THREAD_COUND = 1;
+        private const int MAX_THREAD_COUNT = 1;
 
         public AutoDiscoverCommand(BleDiscovery bleDiscovery, BleManager bleManager)
         {
@@ -31,7 +31,7 @@ namespace BleLib
             _commandHandler = _bleManager.GetCommandHandler();
             _bleDiscovery = bleDiscovery;
             _isCommandRunning = false;
-            _cancelSemaphore = new SemaphoreSlim(1, 1);
+            _cancelSemaphore = new SemaphoreSlim(INITIAL_THREADS_COUNT, MAX_THREAD_COUNT);
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace BleLib
             }
             catch (Exception e)
             {
-                result = -520L;
+                result = BleResult.DiscoveryException;
                 Log.Error($"AutoDiscoverCommand - Execute; {BleResult.ToMessage(result)} exception: {e.Message}");
                 // set flag to false because of error
                 _isCommandRunning = false;

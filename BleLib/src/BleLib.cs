@@ -45,7 +45,7 @@ namespace BleLib
         {
             // An empty buffer, or one too short to enter the loop, leaves the result at -403, the
             // same as complete.
-            long result = -403L;
+            long result = BleResult.DataParseComplete;
 
             int index = 0;
             byte[] data = tlvData;
@@ -56,7 +56,7 @@ namespace BleLib
             {
                 try
                 {
-                    result = -401L;
+                    result = BleResult.DataParseIncomplete;
 
                     byte[] previousData = BleUtil.GetValueOrEmptyBuffer(mDictionary, mIncompleteTag);
                     // A pending tag stored with no bytes yet is continued; one missing from the
@@ -81,7 +81,7 @@ namespace BleLib
                         if ((value.Length) >= mTotalTagDataSize)
                         {
                             // Let build know the data has all arrived.
-                            result = -403L;
+                            result = BleResult.DataParseComplete;
                             byte[] rest = BleUtil.CopyOfRange(value, mTotalTagDataSize, value.Length);
                             mDictionary[mIncompleteTag] = BleUtil.CopyOfRange(value, 0, mTotalTagDataSize);
 
@@ -99,7 +99,7 @@ namespace BleLib
                 catch (IOException e)
                 {
                     Log.Error($"TLVParser - IsParseDataCompleteForTLVFormat; ERROR: exception " + e.Message);
-                    result = -404L;
+                    result = BleResult.DataParseException;
                 }
             }
             else
@@ -116,7 +116,7 @@ namespace BleLib
                     if (length == 0)
                     {
                         Log.Error($"TLVParser - IsParseDataCompleteForTLVFormat; ERROR: zero data length");
-                        result = -402L;
+                        result = BleResult.DataZeroLength;
                         break;
                     }
                     else
@@ -164,7 +164,7 @@ namespace BleLib
                         {
                             // There is more data than is held in the buffer. Get the remaining data 
                             //and reset to get the remaning below.
-                            result = -401L;
+                            result = BleResult.DataParseIncomplete;
                             // The cut length makes index equal dataLen, so the while test fails
                             // and this partial value is the last one read from this buffer.
                             length = dataLen - index;
@@ -483,7 +483,6 @@ namespace BleLib
 
             DordavanJson.ShowSerializedJson(notifyEvent);
 
-            Dictionary<string, string> testDeviceInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(deviceInfoJson);
 
             return await _core.SendNotificationAsync(notifyEvent, CancellationToken.None);
         }
@@ -698,10 +697,10 @@ namespace BleLib
         result = await OpenReverseClientAsync();
 
         string deviceName = "My 550";
-        uint deviceType = 327702;
+        int deviceType = 327702;
         int deviceHandle = 22222;
 
-        EchoBleDevice device = new EchoBleDevice() { DeviceName = deviceName, DeviceType = (int)deviceType, CaptureHandle = deviceHandle, UniqueDeviceIdentifier = BleUtil.UiidToString(Guid.NewGuid()) };
+        EchoBleDevice device = new EchoBleDevice() { DeviceName = deviceName, DeviceType = deviceType, CaptureHandle = deviceHandle, UniqueDeviceIdentifier = BleUtil.UiidToString(Guid.NewGuid()) };
         result = await NotifyDeviceArrivalAsync(device);
 
         // The client handle is replaced before closing, so the close request carries this value
@@ -728,7 +727,7 @@ namespace BleLib
         EchoBleDevice.DataArrivalArgs dataArgs = new EchoBleDevice.DataArrivalArgs(result, scanData);
         result = await NotifyDataArrivalAsync(device, dataArgs);
 
-        long errorCode = -110L;
+        long errorCode = BleResult.GattReadError;
 
         result = await NotifyErrorAsync(errorCode);
 

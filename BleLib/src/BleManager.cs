@@ -554,8 +554,8 @@ namespace BleLib
             switch (req.property.ID)
             {
 
-                case 65538:
-                    req.property.Type = 3;
+                case CaptureDeviceProperty.ID.DeviceTypeAndSubType:
+                    req.property.Type = CaptureDeviceProperty.TYPE.ULONG;
                     req.property.Ulong = 17104897;
                     break;
                 case 328193:
@@ -564,7 +564,7 @@ namespace BleLib
                     // Favourites are joined with ";" into one string, for example entries "1234"
                     // and "*" give "1234;*".
                     req.property.String = string.Join(";", favorite.FavoriteStrings);
-                    req.property.Type = 5;
+                    req.property.Type = CaptureDeviceProperty.TYPE.STRING;
                     break;
                 default:
                     req.Result = -15;

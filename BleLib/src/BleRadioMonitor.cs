@@ -39,9 +39,8 @@ namespace BleLib
             else
             {
                 Log.Debug("BleRadioMonitor - InitAsync; no radio");
-                // Same value as BleResult.BleNotAvailable; the caller gets an error code, not an
-                // exception, when no radio exists.
-                result = -203;
+                // The caller gets an error code, not an exception, when no radio exists.
+                result = BleResult.BleNotAvailable;
             }
 
             // See if the radio is currently on
@@ -53,20 +52,20 @@ namespace BleLib
         public async Task<Radio> GetBleRadio()
         {
             Log.Debug("BleRadioMonitor - GetBleRadio");
-            var btAdpater = await BluetoothAdapter.GetDefaultAsync();
+            var btAdapter = await BluetoothAdapter.GetDefaultAsync();
 
-            Log.Debug(string.Format("BleRadioMonitor - BleRadioMonitor; result of finding adapter: {0}", btAdpater));
+            Log.Debug(string.Format("BleRadioMonitor - BleRadioMonitor; result of finding adapter: {0}", btAdapter));
 
-            if (btAdpater == null)
+            if (btAdapter == null)
             {
                 return null;
             }
 
-            Log.Debug(string.Format("BleRadioMonitor - GetBleRadio; result of btAdpater.isCentralRoleSupported: {0}", btAdpater.IsCentralRoleSupported));
+            Log.Debug(string.Format("BleRadioMonitor - GetBleRadio; result of btAdpater.isCentralRoleSupported: {0}", btAdapter.IsCentralRoleSupported));
 
             // An adapter that cannot act as a central cannot scan or connect to peripherals, so it
             // is treated the same as no adapter.
-            if (btAdpater.IsCentralRoleSupported == false)
+            if (btAdapter.IsCentralRoleSupported == false)
             {
                 return null;
             }
@@ -137,9 +136,9 @@ namespace BleLib
 
         }
 
-        public void OnRadioStateChanged(Radio radio, object args)
+        public void OnRadioStateChanged(Radio sender, object args)
         {
-            Log.Debug(string.Format("BleRadioMonitor - OnRadioStateChanged; radio: {0} radiostate: {1}", radio, radio?.State));
+            Log.Debug(string.Format("BleRadioMonitor - OnRadioStateChanged; radio: {0} radiostate: {1}", sender, sender?.State));
 
             // Reads the stored radio, not the event argument, so the change check always follows
             // the radio chosen in InitAsync.
@@ -156,7 +155,7 @@ namespace BleLib
             wasPowered = isPowered;
             // Passes the full RadioState, so listeners may receive Off, Disabled or Unknown for
             // any non-On state.
-            RadioStateChanged?.Invoke(this, radio.State);
+            RadioStateChanged?.Invoke(this, sender.State);
         }
     }
 }

@@ -121,7 +121,7 @@ namespace BleLib
         private const int TIMEOUT_SHIFT = 8;
 
         const int INITIAL_INDEX = 0x00;
-        const int INITIAL_TIMEMOUT = 0x00;
+        const int INITIAL_TIMEOUT = 0x00;
         const int POWER_OFF_TIMEOUT_TOTAL_BYTES = 0x02;
         const int S320_POWER_OFF_TIMEOUT_TOTAL_BYTES = 0x04;
         const int INITIAL_TIMEOUT_INDEX = 0x00;
@@ -178,7 +178,7 @@ namespace BleLib
         public static readonly byte[] SET_TRIGGER_COMMAND = { 0, (byte)Classes.Control, 0, 0, 0x00 };
         public static readonly byte[] SET_DISCONNECT_COMMAND = { 0, (byte)Classes.Control, 0, 0, 0xAE };
         public static readonly byte[] GET_POWER_OFF_TIMEOUTS = { 0, (byte)Classes.Control, 0, 2, 0x81, 0x2, 197 };
-        public static readonly byte[] SET_POWER_OFF_TIMEOUTS = { 0, (byte)Classes.Control, 0, 5, 0x82, 0x2, (byte)197, 0 };
+        public static readonly byte[] SET_POWER_OFF_TIMEOUTS = { 0, (byte)Classes.Control, 0, 5, 0x82, 0x2, 197, 0 };
         public static readonly byte[] SET_S320_POWER_OFF_TIMEOUTS = { 0, (byte)Classes.Control, 0, 7, 0x82, 0x2, 197, 0 };
         public static readonly byte[] GET_THEME_SELECTION_COMMAND = { 0, (byte)Classes.Control, 0, 2, 129, 2, 218 };
         public static readonly byte[] SET_THEME_SELECTION_COMMAND = { 0, (byte)Classes.Control, 0, 6, 136, 2, 0, 0, 0, 0, 0 };
@@ -252,13 +252,13 @@ namespace BleLib
         /// </summary>
         public static byte[] NextCommandSequence(byte[] commandBuf)       
         {
-            var seqByteX = commandBuf[0];
-            var seqNib = seqByteX & 0x0F;
+            var seqByte = commandBuf[0];
+            var seqNib = seqByte & 0x0F;
             seqNib++;
             // The sequence number wraps inside four bits, so it runs from 0 up to 15 and then
             // starts again at 0.
             seqNib %= 16;
-            commandBuf[0] = (byte)((seqByteX & 0xF0) | seqNib);
+            commandBuf[0] = (byte)((seqByte & 0xF0) | seqNib);
             return commandBuf;
         }
 
@@ -270,25 +270,24 @@ namespace BleLib
         public static string GetTagData(byte[] dataArray)
         {
             if (dataArray[(int)Packet.CLA] == (byte)Classes.Reader &&
-                dataArray[20] == (byte)Tags.TagData)
+                dataArray[(int)Packet.TAG] == (byte)Tags.TagData)
             {
-                int dataLength = dataArray[21];
+                int dataLength = dataArray[(int)Packet.PayLoadDataLength];
                 // When the string flag is set, only the payload bytes are decoded as UTF-8. When
                 // it is not set, the whole packet is dumped as hex, header included, not just the
                 // payload.
-                string tagDataString = ((FlagsData)dataArray[7]).HasFlag(FlagsData.DataIsString)
+                return ((FlagsData)dataArray[7]).HasFlag(FlagsData.DataIsString)
                     ? System.Text.Encoding.UTF8.GetString(dataArray,
-                        22,
+                        (int)Packet.PayLoadData,
                         dataLength)
                     : BitConverter.ToString(dataArray);
-                return tagDataString;
             }
             return string.Empty;
         }
 
         public static void ShowTagInfo(byte[] dataArray)
         {
-            var clss = (Classes)dataArray[1];
+            var clss = (Classes)dataArray[(int)Packet.CLA];
             if (clss == Classes.Reader)
             {
                 // The HeaderType bit in the PCB byte makes the length field 4 bytes wide instead
@@ -315,7 +314,7 @@ namespace BleLib
                 // packet. In that case the raw tag byte and a full hex dump are logged instead.
                 string dataTag = !string.IsNullOrEmpty(dataValue)
                     ? $"Data: {dataValue}"
-                    : $"Unknown Tag value: {dataArray[20]:x} ->  {BitConverter.ToString(dataArray)}";
+                    : $"Unknown Tag value: {dataArray[(int)Packet.TAG]:x} ->  {BitConverter.ToString(dataArray)}";
 
                 Serilog.Log.Debug($"EchoBleProtocol - ShowTagInfo; {dataTag}");
             }
@@ -329,7 +328,7 @@ namespace BleLib
         {
             // The class defines the device from where the data is arriving
             Serilog.Log.Debug("EchoBleProtocol - ShowMessageSummary; ---- Tag Summary ----");
-            var clss = (Classes)dataArray[1];
+            var clss = (Classes)dataArray[(int)Packet.CLA];
             if (clss == Classes.Reader)
             {
                 string classString = clss == Classes.Reader ? "Reader" : "unknown";
@@ -359,13 +358,13 @@ namespace BleLib
         public static void ShowScannedData(ScanDataDto scanData)
         {
             Serilog.Log.Debug("EchoBleProtocol - ShowScannedData; ---- Scanned Data----");
-            string returnValue = $"\ndata type: {scanData.DataType} " +
+            string info = $"\ndata type: {scanData.DataType} " +
                         $"\ndata id: {scanData.DataId} " +
                         "\ndata name: " + scanData.DataName +
                         "\n\nData as hex string: " +
                         BleUtil.ByteToHexString(scanData.DataPayload) +
                         "\n\nData as UTF8 characters: " + System.Text.Encoding.UTF8.GetString(scanData.DataPayload);
-            Serilog.Log.Debug($"EchoBleProtocol - ShowScannedData; {returnValue}");
+            Serilog.Log.Debug($"EchoBleProtocol - ShowScannedData; {info}");
             Serilog.Log.Debug("EchoBleProtocol - ShowScannedData; ---- End Scanned Data----");
         }
 
@@ -393,8 +392,8 @@ namespace BleLib
                     // that property type must be a ulong
                     req.property.Type = CaptureDeviceProperty.TYPE.ULONG;
                     // _echoBleDevice will return the battery level of the device 
-                    await _echoBleDevice.GetBatteryLevelAsync().ContinueWith((BatteryLevelResult => {
-                        req.property.Ulong = (int)BatteryLevelResult.Result.ulongValue;
+                    await _echoBleDevice.GetBatteryLevelAsync().ContinueWith((batteryLevelTask => {
+                        req.property.Ulong = (int)batteryLevelTask.Result.ulongValue;
                     }));
                     break;
                 case CaptureDeviceProperty.ID.FirmwareVersion:
@@ -500,8 +499,7 @@ namespace BleLib
         {
             // Reply layout: bytes 0 to 4 are the header, byte 5 is the status, and bytes 6 to 9
             // are the lifespan, big-endian.
-            byte[] getLassoLifespanCommand = GET_LASSO_LIFESPAN_COMMAND;
-            BleResult.ByteResult lassoLifespanResult = await _echoBleDevice.SendDataToDeviceWithResponse(getLassoLifespanCommand);
+            BleResult.ByteResult lassoLifespanResult = await _echoBleDevice.SendDataToDeviceWithResponse(GET_LASSO_LIFESPAN_COMMAND);
 
             // Bytes we expect to recieve: 0 to 4 is not necessary, 5 is status response index, 6-9 will be lifespan bytes
             byte[] lifespanArray = new byte[LASSO_LIFESPAN_LENGTH];
@@ -666,15 +664,15 @@ namespace BleLib
                 case CaptureDeviceProperty.Trigger.ToggleSymbologyStateTrigger:
                     // The NFC instructions are in the 0xA_ range and the barcode ones in the 0xB_
                     // range. One-shot and toggle both send the same start instruction.
-                    setTriggerCommand[TRIGGER_COMMAND_INSTRUCTION_INDEX] = isNfcDevice ? (byte)0xA2 : (byte)0xB2;
+                    setTriggerCommand[TRIGGER_COMMAND_INSTRUCTION_INDEX] = isNfcDevice ? BleConstants.INS_NFC_START_ONE : BleConstants.Commands_Instructions_class.INS_BARCODE_START_ONE;
                     break;
 
                 case CaptureDeviceProperty.Trigger.DisableTrigger:
-                    setTriggerCommand[TRIGGER_COMMAND_INSTRUCTION_INDEX] = isNfcDevice ? (byte)0xA0 : (byte)0xB0;
+                    setTriggerCommand[TRIGGER_COMMAND_INSTRUCTION_INDEX] = isNfcDevice ? BleConstants.INS_NFC_STOP : BleConstants.Commands_Instructions_class.INS_BARCODE_STOP;
                     break;
 
                 case CaptureDeviceProperty.Trigger.ResetSymbologyStateTrigger:
-                    setTriggerCommand[TRIGGER_COMMAND_INSTRUCTION_INDEX] = isNfcDevice ? (byte)0xA3 : (byte)0xB3;
+                    setTriggerCommand[TRIGGER_COMMAND_INSTRUCTION_INDEX] = isNfcDevice ? BleConstants.INS_NFC_START : BleConstants.Commands_Instructions_class.INS_BARCODE_START;
                     break;
 
                 default:
@@ -689,8 +687,7 @@ namespace BleLib
 
         public async Task<long> SetDisconnect()
         {
-            byte[] setDisconnectCommand = SET_DISCONNECT_COMMAND;
-            BleResult.ByteResult result = await _echoBleDevice.SendDataToDeviceWithResponse(setDisconnectCommand);
+            BleResult.ByteResult result = await _echoBleDevice.SendDataToDeviceWithResponse(SET_DISCONNECT_COMMAND);
             return result.Result;
         }
 
@@ -709,11 +706,11 @@ namespace BleLib
             int powerOffConnectedIndex = POWER_OFF_CONNECTED_PARAMETER_TIMEOUT_INDEX;
             int timerIndex = INITIAL_TIMEOUT_INDEX;
 
-            int id = (deviceTimersArray[index++] << TIMEOUT_SHIFT);
-            int mask = id | deviceTimersArray[index++];
+            int maskHighByte = (deviceTimersArray[index++] << TIMEOUT_SHIFT);
+            int mask = maskHighByte | deviceTimersArray[index++];
 
-            short disconnectedTimeout = INITIAL_TIMEMOUT;
-            short connectedTimeout = INITIAL_TIMEMOUT;
+            short disconnectedTimeout = INITIAL_TIMEOUT;
+            short connectedTimeout = INITIAL_TIMEOUT;
 
             int combinedMask = 0x02 | 0x04;
 
@@ -901,10 +898,10 @@ namespace BleLib
         {
             Serilog.Log.Debug("EchoBleProtocol - AddDecodedData");
             scanDataOut = null;
-            long error = -403;
+            long error = BleResult.DataParseComplete;
             //first check the packet size and data not null
             if (data.Length == 0)
-                return -402;
+                return BleResult.DataZeroLength;
 
             var dataInput = data;
             if (firstPacket)
@@ -914,7 +911,7 @@ namespace BleLib
                 // Verify that the packet that we are receiving is a DATA_EVENT.
                 // At this point, the message type of the packet must be 0xB0 (DATA_EVENT).
                 if (dataInput[(int)Packet.MsgType] != DATA_EVENT)
-                    return -405;
+                    return BleResult.DataNotTagEvent;
 
                 // Remove the bytes that are not the payload in the first packet.
                 // The first 5 bytes are not part of the TLV payload.
@@ -935,10 +932,10 @@ namespace BleLib
             catch (Exception ex)
             {
                 Serilog.Log.Error("EchoBleProtocol - AddDecodedData; parser exception: " + ex.Message);
-                error = -404;
+                error = BleResult.DataParseException;
             }
 
-            if (error != -403)
+            if (error != BleResult.DataParseComplete)
                 return error;
 
             // Set the flag firstPacket to true again, to prepare a new context
@@ -962,28 +959,28 @@ namespace BleLib
                 int interfaceType = dataInfoValue[INTERFACE_TYPE_INDEX];
                 int tagType = dataInfoValue[DATA_TYPE_INDEX];
 
-                ScanDataDto tmp = new ScanDataDto();
-                tmp.DataType = tagType;
-                tmp.DataPayload = dataValue;
+                ScanDataDto scanData = new ScanDataDto();
+                scanData.DataType = tagType;
+                scanData.DataPayload = dataValue;
 
                 // Build up the DataDTO.  The Interface will indicate barcode or NFC
                 if (interfaceType == BARCODE_INTERFACE)
                 {
                     // set the tag ID
-                    tmp.DataId = tagType;
-                    tmp.DataName = GetBarcodeNameFromBarcodeId(tmp.DataId);
+                    scanData.DataId = tagType;
+                    scanData.DataName = GetBarcodeNameFromBarcodeId(scanData.DataId);
                 }
                 else if (interfaceType == NFC_INTERFACE)
                 {
                     // set the tag id
-                    tmp.DataId = GetDataSourceIdFromTagType(tagType);
-                    tmp.DataName = GetTagNameFromDataSourceId(tmp.DataId);
-                    tmp.DataTagIdPayload = tagMetaData;
+                    scanData.DataId = GetDataSourceIdFromTagType(tagType);
+                    scanData.DataName = GetTagNameFromDataSourceId(scanData.DataId);
+                    scanData.DataTagIdPayload = tagMetaData;
                 }
 
-                scanDataOut = tmp;
+                scanDataOut = scanData;
 
-                if (tmp != null)
+                if (scanData != null)
                 {
                     // We need to forward this scan event to the main device in case that 
                     // this is a secondary device.
@@ -993,23 +990,23 @@ namespace BleLib
                         {
                             Serilog.Log.Debug($"EchoBleProtocol - AddDecodedData; Forwarding data to sibling device: {_echoBleDevice.SiblingDevice.DeviceName}");
 
-                            _echoBleDevice.SiblingDevice.OnDataArrival(0, tmp);
+                            _echoBleDevice.SiblingDevice.OnDataArrival(0, scanData);
                         }
                         else if (interfaceType == NFC_INTERFACE)
                         {
                             Serilog.Log.Debug($"EchoBleProtocol - AddDecodedData; Forwarding data to main device: {_echoBleDevice.DeviceName}");
-                            _echoBleDevice.OnDataArrival(0, tmp);
+                            _echoBleDevice.OnDataArrival(0, scanData);
                         }
                     }
                     else
                     {
-                        _echoBleDevice.OnDataArrival(0, tmp);
+                        _echoBleDevice.OnDataArrival(0, scanData);
                     }
                 }
             }
             else
             {
-                error = -406;
+                error = BleResult.DataNoPayload;
             }
             result.Clear();
             return error;

@@ -93,7 +93,7 @@ namespace BleLib
             {
                 // An exception gives result -520 and is reported through OnError. The handlers are
                 // still removed and the end of discovery is still signalled below.
-                result = -520;
+                result = BleResult.DiscoveryException;
                 _isCommandRunning = false;
                 Log.Debug($"ManualDiscoverCommand - Execute; {BleResult.ToMessage(result)} exception: {e.Message}");
                 OnError(null, result);
