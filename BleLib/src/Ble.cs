@@ -332,7 +332,7 @@ namespace BleLib
             foreach (GattDeviceService gattDeviceService in gattServices)
             {
                 var serviceName = FindServiceName(gattDeviceService);
-                Log.Debug($"Ble - ShowAllGattServicesAsync; Service UUID {BleUtil.UiidToString(gattDeviceService.Uuid)}, Name {serviceName}");
+                Log.Debug($"Ble - ShowAllGattServicesAsync; Service UUID {BleUtil.UuidToString(gattDeviceService.Uuid)}, Name {serviceName}");
 
                 GattCharacteristicsResult gattCharacteristicsResult = await gattDeviceService.GetCharacteristicsAsync();
 
@@ -357,7 +357,7 @@ namespace BleLib
                     if (characteristicProperties.HasFlag(GattCharacteristicProperties.ExtendedProperties)) sb.Append("ExtendedProperties,");
                     
                     var characteristicData = sb.ToString().Trim(',');
-                    Log.Debug($"Ble - ShowAllGattServicesAsync; {BleUtil.UiidToString(gattCharacteristic.Uuid)} - {gattCharacteristic.UserDescription}: "+ characteristicData);
+                    Log.Debug($"Ble - ShowAllGattServicesAsync; {BleUtil.UuidToString(gattCharacteristic.Uuid)} - {gattCharacteristic.UserDescription}: "+ characteristicData);
                 }
             }
         }

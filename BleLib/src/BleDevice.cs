@@ -84,7 +84,7 @@ namespace BleLib
             Log.Debug("BleDevice - Init");
             DeviceName = name;
             DeviceType = deviceType;
-            GUID = BleUtil.UiidToString(Guid.NewGuid());
+            GUID = BleUtil.UuidToString(Guid.NewGuid());
             UniqueDeviceIdentifier = string.Empty;
             BluetoothAddress = 0;
             BatteryLevel = 0;
@@ -746,8 +746,8 @@ namespace BleLib
             {
                 // byteValue is filled only when a reply arrived. Callers replace a null byteValue
                 // with an empty array.
-                var recievedBytes = await byteResponse.Task;
-                return new BleResult.ByteResult(result) { byteValue = recievedBytes };
+                var receivedBytes = await byteResponse.Task;
+                return new BleResult.ByteResult(result) { byteValue = receivedBytes };
             }
             catch (Exception)
             {

@@ -700,7 +700,7 @@ namespace BleLib
         int deviceType = 327702;
         int deviceHandle = 22222;
 
-        EchoBleDevice device = new EchoBleDevice() { DeviceName = deviceName, DeviceType = deviceType, CaptureHandle = deviceHandle, UniqueDeviceIdentifier = BleUtil.UiidToString(Guid.NewGuid()) };
+        EchoBleDevice device = new EchoBleDevice() { DeviceName = deviceName, DeviceType = deviceType, CaptureHandle = deviceHandle, UniqueDeviceIdentifier = BleUtil.UuidToString(Guid.NewGuid()) };
         result = await NotifyDeviceArrivalAsync(device);
 
         // The client handle is replaced before closing, so the close request carries this value

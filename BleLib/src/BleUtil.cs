@@ -31,7 +31,7 @@ namespace BleLib
             return BtSigGuidBytes.SequenceEqual(guid.ToByteArray().Skip(2));
         }
 
-        public static string UiidToString(Guid uuid)
+        public static string UuidToString(Guid uuid)
         {
             if (IsBtSig16BitGuid(uuid))
             {

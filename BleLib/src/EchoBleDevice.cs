@@ -107,7 +107,7 @@ namespace BleLib
             Log.Debug($"EchoBleDevice - Init");
             DeviceName = string.Empty;                        
             DeviceType = DEFAULT_ZERO_VALUE;
-            GUID = BleUtil.UiidToString(Guid.NewGuid());
+            GUID = BleUtil.UuidToString(Guid.NewGuid());
             UniqueDeviceIdentifier = string.Empty;
             BluetoothAddress = 0;
             BatteryLevel = 0;
@@ -134,7 +134,7 @@ namespace BleLib
                 CaptureHandle = mainDevice.CaptureHandle,
                 DeviceName = mainDevice.DeviceName,
                 DeviceType = (int)BleDeviceType.ECHO_SIBLING,
-                GUID = BleUtil.UiidToString(Guid.NewGuid()),
+                GUID = BleUtil.UuidToString(Guid.NewGuid()),
                 UniqueDeviceIdentifier = mainDevice.UniqueDeviceIdentifier,
                 BluetoothAddress = mainDevice.BluetoothAddress,
                 BatteryLevel = mainDevice.BatteryLevel,
@@ -367,8 +367,7 @@ namespace BleLib
                 return BleResult.BLE_RESULT_NO_CHARACTERISTIC;
             }
 
-            var result = await Ble.RegisterForNotificationsAsync(BatteryLevelCharacteristic, dataCallback);            
-            return result;
+            return await Ble.RegisterForNotificationsAsync(BatteryLevelCharacteristic, dataCallback);
         }
 
         /// <summary>
@@ -426,7 +425,7 @@ namespace BleLib
 
             // Only the first byte of the standard Battery Level characteristic is used; an empty
             // notification throws here.
-            var currentValue = (ulong)value[BATTERY_LEVEL_CURRENT_INDEX];
+            var currentValue = value[BATTERY_LEVEL_CURRENT_INDEX];
             BatteryLevel = FormatBatteryLevel(currentValue);
 
             // Forward battery level change event to capture layer, and SDK clients
@@ -601,7 +600,7 @@ namespace BleLib
             {
                 // The GATT battery level is a single byte 0-100, packed with FormatBatteryLevel
                 // into the same layout that notifications use.
-                var currentValue = (ulong)byteResult.byteValue[BATTERY_LEVEL_CURRENT_INDEX];
+                var currentValue = byteResult.byteValue[BATTERY_LEVEL_CURRENT_INDEX];
                 ulongResult.ulongValue = FormatBatteryLevel(currentValue);
             }            
             return ulongResult;
@@ -720,7 +719,7 @@ namespace BleLib
             var timeoutTask = Task.Run(() =>
             {
                 Thread.Sleep(TIMEOUT_MS);
-                var timeoutResult = byteResponse.TrySetCanceled();
+                byteResponse.TrySetCanceled();
             });
 
             // Write failures do not stop the wait, so a failed write still waits for the full
@@ -732,17 +731,15 @@ namespace BleLib
                 // Awaits either the device response or the timeout cancellation. Cancellation
                 // raises TaskCanceledException, which the catch below turns into a result without
                 // byte data.
-                var recievedBytes = await byteResponse.Task;
-                var bleResult = new BleResult.ByteResult(result) { byteValue = recievedBytes };                
-                return bleResult;
+                var receivedBytes = await byteResponse.Task;
+                return new BleResult.ByteResult(result) { byteValue = receivedBytes };
             }
             catch(Exception)
             {
                 // On timeout the write status is still returned, so a successful write with no
                 // response comes back as a success code carrying a null byteValue. Callers must
                 // check byteValue, not only the result code.
-                var bleResult = new BleResult.ByteResult(result);                
-                return bleResult;
+                return new BleResult.ByteResult(result);
             }            
         }
 
@@ -758,10 +755,8 @@ namespace BleLib
                 // Single throws when the characteristic is absent, and the catch maps that to the
                 // write failure code.
                 var charac = characs.Characteristics.Single(c => c.Uuid == Ble.FormatGattUuidToGuid(characteristic, isFullUuid: true));
-                var writer = new DataWriter();                
-
                 // Send the command
-                using (writer)
+                using (var writer = new DataWriter())
                 {
                     writer.WriteBytes(commandData);
                     // DetachBuffer hands the written bytes to the platform and empties the writer

@@ -68,14 +68,14 @@ namespace BleService
         }
 
         // Service DeInit()
-        private async Task DeInitService(bool isServiceStoppong = true)
+        private async Task DeInitService(bool isServiceStopping = true)
         {
             if (manager != null)
             {
                 // Unsubscribe first so a connection loss raised during teardown does not trigger
                 // another restart.
                 manager.WebSocketConnectionLost -= OnWebSocketConnectionLost;
-                await manager.DeInitAsync(isServiceStoppong);
+                await manager.DeInitAsync(isServiceStopping);
                 // Cleared so a second DeInitService call only logs instead of deinitializing
                 // twice.
                 manager = null;
