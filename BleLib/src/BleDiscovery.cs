@@ -53,7 +53,7 @@ namespace BleLib {
 				AddFilteredBleAdvertisementWatcher(uuidServiceFilter);
 			}
 
-			AddScanResponseBleAdverstisementWatcher();
+			AddScanResponseBleAdvertisementWatcher();
 		}
 
 		public void DeInit()
@@ -63,11 +63,11 @@ namespace BleLib {
 			// Stopped first, so no watcher is dropped while still scanning.
 			StopBleDiscovery();
 
-			// Iterates a copy because RemoveAllBleAdvertisementWatcher removes from the list being
+			// Iterates a copy because RemoveBleAdvertisementWatcher removes from the list being
 			// enumerated.
 			foreach (var watcher in _bleAdvertisementWatcherList.ToList())
 			{
-				RemoveAllBleAdvertisementWatcher(watcher);
+				RemoveBleAdvertisementWatcher(watcher);
 			}
 
 			_bleAdvertisementWatcherList.Clear();
@@ -96,7 +96,7 @@ namespace BleLib {
 			Log.Debug($"BleDiscovery - AddFilteredAdvertisementWatcher; after addition watcher count: {_bleAdvertisementWatcherList.Count}");
 		}
 
-		private void AddScanResponseBleAdverstisementWatcher()
+		private void AddScanResponseBleAdvertisementWatcher()
 		{
 			Log.Debug($"BleDiscovery - AddScanResponseBleAdverstisementWatcher; adding watcher for Scan Response");
 
@@ -119,7 +119,7 @@ namespace BleLib {
 			Log.Debug($"BleDiscovery - AddScanResponseBleAdverstisementWatcher; after addition watcher count: {_bleAdvertisementWatcherList.Count}");
 		}
 
-		private void RemoveAllBleAdvertisementWatcher(BluetoothLEAdvertisementWatcher bleAdvertisementWatcher)
+		private void RemoveBleAdvertisementWatcher(BluetoothLEAdvertisementWatcher bleAdvertisementWatcher)
 		{
 			Log.Debug("BleDiscovery - RemoveAllBleAdvertisementWatcher; removing watcher");
 
@@ -328,7 +328,7 @@ namespace BleLib {
 					// Removing the address means one cached advertisement yields at most one
 					// report; the device must advertise again before a later scan response is
 					// reported.
-					_bluetoothAddressesCached.TryRemove(bluetoothAddress, out bool isPresent);
+					_bluetoothAddressesCached.TryRemove(bluetoothAddress, out _);
 				}
 			}
 		}

@@ -67,7 +67,7 @@ namespace BleLib
                 Log.Error("NOTIFY - ERROR - BT not available - StartScanning error: " + e.Message);
                 // Any exception from Start, such as Bluetooth being unavailable, is reported to
                 // the host as error -203.
-                OnWatcherError(-203L);
+                OnWatcherError(BleResult.BleNotAvailable);
             }
         }
     

@@ -10,11 +10,11 @@ namespace BleLib
     /// </summary>
     public class CommandHandler
     {
-        public CommandHandler(BleDiscovery watcher, BleManager manager)
+        public CommandHandler(BleDiscovery bleDiscovery, BleManager manager)
         {
             Log.Debug("CommandHandler; constructor");
 
-            _bleDiscovery = watcher;
+            _bleDiscovery = bleDiscovery;
             _bleManager = manager;
             _commandQueue = new CommandQueue();
         }
@@ -101,9 +101,7 @@ namespace BleLib
 
             // Unlike auto discovery, every call builds a fresh command with its own
             // discovered-device list, so each manual scan reports every device it sees once.
-            var command = new ManualDiscoverCommand(_bleDiscovery, _bleManager, timeout);
-
-            return command;
+            return new ManualDiscoverCommand(_bleDiscovery, _bleManager, timeout);
         }
 
         public void StartDiscoverTask()

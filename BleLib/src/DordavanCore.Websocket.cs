@@ -308,8 +308,8 @@ namespace BleLib
                     JToken token = node[existingKey];
                     // The cast throws for a non-object value before anything is written, so node
                     // stays unchanged and -52 is returned.
-                    JObject parent = (JObject)token.DeepClone();
-                    node[newKey] = parent;
+                    JObject copy = (JObject)token.DeepClone();
+                    node[newKey] = copy;
                     bool deleted = node.Remove(existingKey);
                     if (deleted)
                     {

@@ -316,7 +316,6 @@ namespace BleLib
             if (requiredFields)
             {
                 // All properties exist - more checking
-                string method = (string)jsonObject["method"];
                 long handle = (long)jsonObject["params"]["handle"];
                 string appId = (string)jsonObject["params"]["appId"];
                 string guid = (string)jsonObject["params"]["guid"];
@@ -416,9 +415,9 @@ namespace BleLib
 
             Log.Debug($"{nameof(DordavanCore)} - {nameof(SendPropertyResponseAsync)}; sending: " + json);
 
-            bool waitForOfflineResponse = false;
+            bool waitForResponse = false;
 #pragma warning disable CS1998 // Async method lacks 'await' operators and will run synchronously
-            Task<RequestResult> result = RequestAsync(waitForOfflineResponse, json, cancellationToken);
+            Task<RequestResult> result = RequestAsync(waitForResponse, json, cancellationToken);
             // If RequestAsync faults, reading res.Result rethrows, and the returned task faults as
             // well.
             Task<long> result2 = result.ContinueWith(res => res.Result.Result);
@@ -447,26 +446,26 @@ namespace BleLib
                         {
                             clientHandle = (long)handleToken;
                             Task<long> resSocket = CreateWebSocket(clientHandle);
-                            return resSocket.ContinueWith(resSocket =>
+                            return resSocket.ContinueWith(socketTask =>
                             {
-                                if (!SktErrors.SKTSUCCESS(resSocket.Result))
+                                if (!SktErrors.SKTSUCCESS(socketTask.Result))
                                 {
                                     // -15 throws "WebSocket not supported" inside that
                                     // continuation. Any other failure starts a close without
                                     // waiting for it.
-                                    if (resSocket.Result == -15)
+                                    if (socketTask.Result == -15)
                                     {
                                         throw new Exception("WebSocket not supported");
                                     }
                                     else
                                     {
                                         // get the error
-                                        res.Result.Result = resSocket.Result;
+                                        res.Result.Result = socketTask.Result;
                                         // and close the connection
                                         _ = ((ICaptureDevice)this).CloseAsync(cancellationToken);
                                     }
                                 }
-                                return resSocket.Result;
+                                return socketTask.Result;
                             });
                         }
                     }
@@ -507,9 +506,9 @@ namespace BleLib
             string json = JsonConvert.SerializeObject(request);
             DordavanJson.ShowSerializedJson(request);
 
-            bool waitForOfflineResponse = false;
+            bool waitForResponse = false;
 #pragma warning disable CS1998 // Async method lacks 'await' operators and will run synchronously
-            Task<RequestResult> result = RequestAsync(waitForOfflineResponse, json, cancellationToken);
+            Task<RequestResult> result = RequestAsync(waitForResponse, json, cancellationToken);
             Task<HandleResult> result2 = result.ContinueWith(res =>
             {
                 HandleResult hr = new() { Result = res.Result.Result };
@@ -547,7 +546,7 @@ namespace BleLib
             bool waitForReply = false;
 #pragma warning disable CS1998 // Async method lacks 'await' operators and will run synchronously
             Task<RequestResult> result = RequestAsync(waitForReply, json, cancellationToken);
-            Task<long> result2 = result.ContinueWith(result => result.Result.Result);
+            Task<long> result2 = result.ContinueWith(res => res.Result.Result);
 #pragma warning restore CS1998 // Async method lacks 'await' operators and will run synchronously
 
             return result2;
@@ -560,10 +559,10 @@ namespace BleLib
             string json = JsonConvert.SerializeObject(notifyEvent, Formatting.Indented);
             Log.Debug($"{nameof(DordavanCore)} - {nameof(SendNotificationAsync)}; json: " + json);
 
-            bool waitForOnlineResponse = false;
+            bool waitForResponse = false;
 #pragma warning disable CS1998 // Async method lacks 'await' operators and will run synchronously
-            Task<RequestResult> result = RequestAsync(waitForOnlineResponse, json, cancellationToken);
-            Task<long> result2 = result.ContinueWith(res => { var res2 = res.Result.Result; return res2; });
+            Task<RequestResult> result = RequestAsync(waitForResponse, json, cancellationToken);
+            Task<long> result2 = result.ContinueWith(res => res.Result.Result);
 #pragma warning restore CS1998 // Async method lacks 'await' operators and will run synchronously
 
             return result2;

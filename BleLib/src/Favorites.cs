@@ -65,7 +65,7 @@ namespace BleLib
                 Log.Debug("FavoritesService - GetFavoritesForAppId; Favorites Found favorites: " + String.Join(",", favorite.FavoriteStrings.ToArray()));
                 return favorite;
             }
-            catch (KeyNotFoundException knfe)
+            catch (KeyNotFoundException)
             {
                 Log.Debug("FavoritesService - GetFavoritesForAppId; No Favorites Found, sending default *");
                 // An application with no saved list gets a single "any device" entry. Nothing is

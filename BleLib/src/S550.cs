@@ -210,16 +210,16 @@ namespace BleLib
         {
             // check this is an TagData message
             // [2] = maxiframe; [3] = miniframe
-            if (dataArray[1] != (byte)S550.Classes.Reader || dataArray[20] != 0xC3) return string.Empty;
+            if (dataArray[(int)Packet.CLA] != (byte)S550.Classes.Reader || dataArray[(int)Packet.TAG] != (byte)Tags.TagData) return string.Empty;
 
             // Offset 21 holds the payload length and the payload starts at offset 22; if 22 plus
             // this length runs past the array end, GetString throws ArgumentOutOfRangeException.
-            int length = dataArray[21];
+            int length = dataArray[(int)Packet.PayLoadDataLength];
 
             // When DataIsString is clear, the whole message is returned as dash-separated hex,
             // header bytes included, not just the payload.
             return ((S550.FlagsData)dataArray[7]).HasFlag(S550.FlagsData.DataIsString)
-                ? Encoding.UTF8.GetString(dataArray, 22, length)
+                ? Encoding.UTF8.GetString(dataArray, (int)Packet.PayLoadData, length)
                 : BitConverter.ToString(dataArray);
         }
 
@@ -240,7 +240,7 @@ namespace BleLib
                 bool headerTypeSelect = ((S550.PCB)dataArray[(int)Packet.PCB]).HasFlag(S550.PCB.HeaderType);
                 // LEN starts at offset 2 and is 2 bytes wide, or 4 when the HeaderType bit is set.
                 // The added 1 only affects the logged size.
-                uint len = 1 + BleUtil.ByteLenToUint(dataArray, 2, headerTypeSelect ? 4 : 2);
+                uint len = 1 + BleUtil.ByteLenToUint(dataArray, (int)Packet.LEN, headerTypeSelect ? 4 : 2);
                 string tagDumpVerbose = BitConverter.ToString(dataArray);
 
                 Log.Debug("S550 - ShowTagInfo; DataDump: " + tagDumpVerbose);

@@ -46,9 +46,9 @@ namespace BleLib
         {
             Log.Debug("S550BLEProtocol - AddDecodedData");
             scanDataOut = null;
-            long isParseComplete = -403L;
+            long result = BleResult.DataParseComplete;
             if (data.Length == 0)
-                return -402L;
+                return BleResult.DataZeroLength;
 
 
             byte[] PacketData = data;
@@ -58,7 +58,7 @@ namespace BleLib
                 // straight to the parser. A rejected first packet leaves firstPacket true, so the
                 // next packet is checked again.
                 if (PacketData[MSG_TYPE] != DATA_EVENT)
-                    return -405L;
+                    return BleResult.DataNotTagEvent;
                 else
                 {
                     data = BleUtil.CopyOfRange(PacketData, INT_HEADER_AND_EVENT_LEN, PacketData.Length);
@@ -70,16 +70,16 @@ namespace BleLib
 
             try
             {
-                isParseComplete = parser.IsParseDataCompleteForTLVFormat(data);
+                result = parser.IsParseDataCompleteForTLVFormat(data);
             }
             catch (Exception e)
             {
                 Log.Error("S550BLEProtocol - AddDecodedData; parser exception: " + e.Message);
-                isParseComplete = -404L;
+                result = BleResult.DataParseException;
             }
 
-            if (isParseComplete != -403L)
-                return isParseComplete;
+            if (result != BleResult.DataParseComplete)
+                return result;
 
 
             Log.Debug("S550BLEProtocol - AddDecodedData; data parse complete\n");
@@ -115,13 +115,13 @@ namespace BleLib
             }
             else
             {
-                isParseComplete = -406L;
+                result = BleResult.DataNoPayload;
             }
 
             // clear table
             parseList.Clear();
 
-            return isParseComplete;
+            return result;
         }
     }
 }
