@@ -420,17 +420,15 @@ namespace BleLib
             Task<RequestResult> result = RequestAsync(waitForResponse, json, cancellationToken);
             // If RequestAsync faults, reading res.Result rethrows, and the returned task faults as
             // well.
-            Task<long> result2 = result.ContinueWith(res => res.Result.Result);
+            return result.ContinueWith(res => res.Result.Result);
 #pragma warning restore CS1998 // Async method lacks 'await' operators and will run synchronously
-
-            return result2;
         }
 
         // [Open Section] --------------------- Client App <-- Socket --> Dordavan ---------------------
         public override Task<long> OpenAsync(string json, CancellationToken cancellationToken)
         {
             Task<RequestResult> result = RequestAsync(false, json, cancellationToken);
-            Task<long> task = result.ContinueWith(res =>
+            return result.ContinueWith(res =>
             {
                 // Get the Dordavan handle to communicate with
                 if (SktErrors.SKTSUCCESS(res.Result.Result))
@@ -472,7 +470,6 @@ namespace BleLib
                 }
                 return Task.FromResult(res.Result.Result);
             }).Unwrap();
-            return task;
         }
 
         /// <summary>
@@ -509,7 +506,7 @@ namespace BleLib
             bool waitForResponse = false;
 #pragma warning disable CS1998 // Async method lacks 'await' operators and will run synchronously
             Task<RequestResult> result = RequestAsync(waitForResponse, json, cancellationToken);
-            Task<HandleResult> result2 = result.ContinueWith(res =>
+            return result.ContinueWith(res =>
             {
                 HandleResult hr = new() { Result = res.Result.Result };
                 if (SktErrors.SKTSUCCESS(res.Result.Result))
@@ -530,7 +527,6 @@ namespace BleLib
                 return hr;
             });
 #pragma warning restore CS1998 // Async method lacks 'await' operators and will run synchronously
-            return result2;
         }
 
         // [Close Section] --------------------- Client App <-- Socket --> Dordavan ---------------------
@@ -546,10 +542,8 @@ namespace BleLib
             bool waitForReply = false;
 #pragma warning disable CS1998 // Async method lacks 'await' operators and will run synchronously
             Task<RequestResult> result = RequestAsync(waitForReply, json, cancellationToken);
-            Task<long> result2 = result.ContinueWith(res => res.Result.Result);
+            return result.ContinueWith(res => res.Result.Result);
 #pragma warning restore CS1998 // Async method lacks 'await' operators and will run synchronously
-
-            return result2;
         }
 
         // [Notify Section] --------------------- Client App <-- Socket --> Dordavan ---------------------
@@ -562,10 +556,8 @@ namespace BleLib
             bool waitForResponse = false;
 #pragma warning disable CS1998 // Async method lacks 'await' operators and will run synchronously
             Task<RequestResult> result = RequestAsync(waitForResponse, json, cancellationToken);
-            Task<long> result2 = result.ContinueWith(res => res.Result.Result);
+            return result.ContinueWith(res => res.Result.Result);
 #pragma warning restore CS1998 // Async method lacks 'await' operators and will run synchronously
-
-            return result2;
         }
 
         public Task<long> SendErrorMessageAsync(DordavanErrorRequest errorRequest, CancellationToken cancellationToken = new CancellationToken())
@@ -578,10 +570,8 @@ namespace BleLib
             bool waitForResponse = false;
 #pragma warning disable CS1998 // Async method lacks 'await' operators and will run synchronously
             Task<RequestResult> result = RequestAsync(waitForResponse, json, cancellationToken);
-            Task<long> result2 = result.ContinueWith(res => res.Result.Result);
+            return result.ContinueWith(res => res.Result.Result);
 #pragma warning restore CS1998 // Async method lacks 'await' operators and will run synchronously
-
-            return result2;
         }
 
         /// <summary>

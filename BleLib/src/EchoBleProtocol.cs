@@ -834,14 +834,12 @@ namespace BleLib
         }
         public async Task<long> SetFactoryReset()
         {
-            byte[] setFactoryResetCommand = SET_FACTORY_RESET_COMMAND;
-            BleResult.ByteResult result = await _echoBleDevice.SendDataToDeviceWithResponse(setFactoryResetCommand);
+            BleResult.ByteResult result = await _echoBleDevice.SendDataToDeviceWithResponse(SET_FACTORY_RESET_COMMAND);
             return result.Result;
         }
         public async Task<long> SetSinglePartnershipReset()
         {
-            byte[] setSinglePartnershipResetCommand = SET_SINGLE_PARTNERSHIP_RESET_COMMAND;
-            BleResult.ByteResult result = await _echoBleDevice.SendDataToDeviceWithResponse(setSinglePartnershipResetCommand);
+            BleResult.ByteResult result = await _echoBleDevice.SendDataToDeviceWithResponse(SET_SINGLE_PARTNERSHIP_RESET_COMMAND);
             return result.Result;
         }
 
