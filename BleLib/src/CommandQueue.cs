@@ -139,7 +139,7 @@ namespace BleLib
 
         public async Task DeInitAsync()
         {
-            var _timeout = TimeSpan.FromSeconds(CLEAR_QUEUE_TIMEOUT);
+            var timeout = TimeSpan.FromSeconds(CLEAR_QUEUE_TIMEOUT);
             var startTime = DateTime.Now;
 
             Log.Debug("CommandQueue - DeInit");
@@ -157,7 +157,7 @@ namespace BleLib
                 {
                     // The drain stops after CLEAR_QUEUE_TIMEOUT = 5 s, measured from the start of
                     // DeInitAsync, and any remaining commands are dropped unexecuted.
-                    if (DateTime.Now - startTime > _timeout)
+                    if (DateTime.Now - startTime > timeout)
                     {
                         Log.Error("CommandQueue - DeInit; Timeout while draining {_blockingCollectionCommandQueue} queue.");
                         break;

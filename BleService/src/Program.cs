@@ -14,10 +14,10 @@ namespace BleService
             string dataDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             // The dash before .txt is where the daily rolling sink inserts the date, one file per
             // day.
-            string logDir = dataDir + @"\ElriZo\logs\socket-blelib-log-.txt";
+            string logFile = dataDir + @"\ElriZo\logs\socket-blelib-log-.txt";
             Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.Verbose()
-                .WriteTo.File(logDir,
+                .WriteTo.File(logFile,
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                 rollingInterval: RollingInterval.Day)
                 .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
